@@ -177,7 +177,7 @@ namespace CalroVan.Admin
                     txtItemProperties.Text += TmpCurrentOutput.Config.PeripheralType + Environment.NewLine;
 
                     lblItemProperties.Text += Helper.resMgr.GetString("gvHeaderTerminaID") + Environment.NewLine;
-                    txtItemProperties.Text += (TmpCurrentOutput.Config.PeripheralTerminalID.Equals("NU") ? "-" : TmpCurrentOutput.Config.PeripheralTerminalID) + Environment.NewLine;
+                    txtItemProperties.Text += (TmpCurrentOutput.Config.PeripheralID.Equals("NU") ? "-" : TmpCurrentOutput.Config.PeripheralID) + Environment.NewLine;
 
                     lblItemProperties.Text += Helper.resMgr.GetString("gvHeaderTerminal") + Environment.NewLine;
                     txtItemProperties.Text += (TmpCurrentOutput.Config.PeripheralTerminalID.Equals("NU") ? "-" : TmpCurrentOutput.Config.PeripheralTerminalID) + Environment.NewLine;

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using CalroVan.Soldabex_EventArgs;
 using VideoOS.Platform.Admin;
 using VideoOS.Platform.Client;
 using VideoOS.Platform.Messaging;

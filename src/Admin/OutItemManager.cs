@@ -9,7 +9,7 @@ using System.Reflection;
 using System.Resources;
 using System.Text;
 using System.Xml;
-using Extension;
+using CalroVan.Extension;
 using CalroVan.Common;
 using VideoOS.Platform;
 using VideoOS.Platform.Admin;

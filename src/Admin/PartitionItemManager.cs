@@ -19,7 +19,6 @@ using VideoOS.Platform.UI;
 using VideoOS.Platform.Background;
 using System.Xml.Linq;
 using Newtonsoft.Json;
-using CalroVan.Exceptions;
 using System.Media;
 using CalroVan.Properties;
 

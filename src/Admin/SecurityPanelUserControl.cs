@@ -4,7 +4,7 @@ using System.Windows.Forms;
 using VideoOS.Platform;
 using CalroVan.Common;
 using CalroVan.Protocol;
-using Extension;
+using CalroVan.Extension;
 using VideoOS.Platform.Admin;
 using System.Net;
 using System.Threading;

@@ -1,4 +1,4 @@
-using CalroVan.Protocol.KS_WSOCK;
+using static CalroVan.Protocol.KS_WSOCK;
 using CalroVan.Admin;
 using VideoOS.Platform;
 using CalroVan.Extension;

@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using VideoOS.Platform;
 using VideoOS.Platform.Admin;
 using VideoOS.Platform.Data;
+using VideoOS.Platform.Messaging;
 using CalroVan.Common;
 using CalroVan.Extension;
 

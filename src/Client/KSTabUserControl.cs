@@ -20,7 +20,7 @@ using CalroVan.Background;
 using CalroVan.Common;
 using System.Linq;
 using CalroVan.Admin;
-using Extension;
+using CalroVan.Extension;
 
 namespace CalroVan.Client
 {
@@ -651,7 +651,7 @@ namespace CalroVan.Client
                         modifiedItem = PartitionItemManager.Instance.GetItems(securityPanel).Find(X => X.Name.Equals(e.Evento.ElementName));
                     }
                     // Scenario
-                    else if (eType.Equals(Helper.resMgr.GetString("DefaultScenariolName").ToUpper()))
+                    else if (eType.Equals(Helper.resMgr.GetString("DefaultScenarioName").ToUpper()))
                     {
                         Configuration.Instance.RefreshConfiguration(KSDefinition.ScenarioKind);
                         modifiedItem = ScenarioItemManager.Instance.GetItems(securityPanel).Find(X => X.Name.Equals(e.Evento.ElementName));
@@ -692,7 +692,7 @@ namespace CalroVan.Client
 
             // Recupero Evento
             if (ev != null)
-                elementoID = ev.ElementoID;
+                elementoID = ev.ElementoID.ToString();
             else
                 return;
 

@@ -35,7 +35,7 @@ namespace CalroVan.Client
             ViewAndLayoutItem.Name = Name;
             // Index 0 puts the view item in that single rectangle.
             ViewAndLayoutItem.InsertViewItemPlugin(0, new TabUserControlPlugin(), new Dictionary<string, string>() {
-                    { "Name", nameof(TabUserControl) }
+                    { "Name", nameof(KSTabUserControl) }
                 });
             
         }

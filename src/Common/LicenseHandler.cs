@@ -1,4 +1,4 @@
-using Extension;
+using CalroVan.Extension;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

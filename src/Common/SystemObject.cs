@@ -823,4 +823,101 @@ namespace CalroVan.Common
             }
         }
     }
+
+    /// <summary>
+    /// Describes a peripheral of the security panel (keypads, readers, expansions, sirens, gateways).
+    /// </summary>
+    public class Peripheral
+    {
+        #region Properties
+
+        /// <summary>
+        /// Unique identified number.
+        /// </summary>
+        public Guid ID { get; set; }
+
+        public Guid ItemID { get; set; }
+
+        public string Description { get; set; }
+
+        /// <summary>
+        /// Elements (zones, outputs) wired to this peripheral.
+        /// </summary>
+        public List<Guid> Children { get; set; }
+
+        public ConfigurazionePeriferica Config { get; set; }
+
+        public StatoPeriferica Status { get; set; }
+        #endregion Properties
+
+        #region Constructors
+
+        public Peripheral()
+        {
+            ID = Guid.NewGuid();
+            ItemID = Guid.Empty;
+            Description = string.Empty;
+            Children = new List<Guid>();
+            Config = new ConfigurazionePeriferica();
+            Status = new StatoPeriferica();
+        }
+
+        #endregion Constructors
+
+        public override string ToString()
+        {
+            return Description;
+        }
+
+        /// <summary>
+        /// Describes configuration of a peripheral.
+        /// </summary>
+        public class ConfigurazionePeriferica
+        {
+            #region Properties
+            public string Category { get; set; }
+            public string KS_ID { get; set; }
+            public string Type { get; set; }
+            public string SerialNumber { get; set; }
+            public string TAG { get; set; }
+
+            #endregion Properties
+
+            public ConfigurazionePeriferica()
+            {
+                Category = string.Empty;
+                KS_ID = string.Empty;
+                Type = string.Empty;
+                SerialNumber = string.Empty;
+                TAG = string.Empty;
+            }
+
+            public override string ToString()
+            {
+                return KS_ID;
+            }
+        }
+
+        /// <summary>
+        /// Describes current peripheral status.
+        /// </summary>
+        public class StatoPeriferica
+        {
+            #region Properties
+            public string OperativeStatus { get; set; }
+            public string OtherInfo { get; set; }
+            #endregion Properties
+
+            public StatoPeriferica()
+            {
+                OperativeStatus = string.Empty;
+                OtherInfo = string.Empty;
+            }
+
+            public override string ToString()
+            {
+                return OperativeStatus;
+            }
+        }
+    }
 }

@@ -437,9 +437,9 @@ namespace CalroVan.Languages {
             }
         }
         
-        internal static string errorWritingReport {
+        internal static string errorWritingEventsReport {
             get {
-                return ResourceManager.GetString("errorWritingReport", resourceCulture);
+                return ResourceManager.GetString("errorWritingEventsReport", resourceCulture);
             }
         }
         

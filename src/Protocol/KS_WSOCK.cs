@@ -19,7 +19,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
 using VideoOS.Platform;
-using static CalroVan.Definitions;
+using static CalroVan.KSDefinition;
 
 namespace CalroVan.Protocol
 {

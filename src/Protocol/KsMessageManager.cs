@@ -4,7 +4,7 @@ using System.Linq;
 using Newtonsoft;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Extension;
+using CalroVan.Extension;
 
 namespace CalroVan.Protocol
 {
