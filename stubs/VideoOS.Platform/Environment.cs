@@ -39,6 +39,11 @@ namespace VideoOS.Platform
         {
             var r = new Registration { Receiver = receiver, Filter = filter };
             lock (receivers) receivers.Add(r);
+            // The event server tells a plug-in that listens for configuration changes that its
+            // items are loaded: one indication per kind of item it holds.
+            if (EnableConfigurationChangedService && filter.Matches(MessageId.Server.ConfigurationChangedIndication))
+                foreach (var item in Configuration.Instance.AllItems().GroupBy(i => i.FQID.Kind).Select(g => g.First()))
+                    PostMessage(new Message(MessageId.Server.ConfigurationChangedIndication) { Data = item.FQID.Kind, RelatedFQID = item.FQID });
             return r;
         }
 
@@ -56,7 +61,11 @@ namespace VideoOS.Platform
                 List<Registration> targets;
                 lock (receivers) targets = receivers.Where(r => r.Filter.Matches(m.MessageId)).ToList();
                 foreach (var r in targets)
-                    results.Add(r.Receiver(m, dest, src));
+                {
+                    // Each receiver is called on its own: one that fails does not keep the message from the others.
+                    try { results.Add(r.Receiver(m, dest, src)); }
+                    catch (Exception ex) { Output($"[host] receiver of {m.MessageId} failed: {ex.GetType().Name}: {ex.Message}"); }
+                }
             }
             return results;
         }
@@ -64,11 +73,7 @@ namespace VideoOS.Platform
         /// <summary>Delivers the message to its receivers on another thread.</summary>
         public void PostMessage(Message message, FQID destination = null, FQID sender = null)
         {
-            Task.Run(() =>
-            {
-                try { SendMessage(message, destination, sender); }
-                catch (Exception ex) { Output("[host] receiver failed: " + ex); }
-            });
+            Task.Run(() => SendMessage(message, destination, sender));
         }
 
         // A NewEventCommand is what a plug-in sends to raise an event: the host shows it as an

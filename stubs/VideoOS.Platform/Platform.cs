@@ -113,6 +113,7 @@ namespace VideoOS.Platform
         // pluginId per item; Guid.Empty for the host's own items (server, events).
         readonly List<KeyValuePair<Guid, Item>> items = new List<KeyValuePair<Guid, Item>>();
         DateTime loadedStamp = DateTime.MinValue;
+        string loadedPath;
 
         public static string FilePath =>
             Environment.GetEnvironmentVariable("VIDEOOS_CONFIGURATION") ?? Path.GetFullPath("host-configuration.xml");
@@ -120,7 +121,7 @@ namespace VideoOS.Platform
         void Load()
         {
             var stamp = File.Exists(FilePath) ? File.GetLastWriteTimeUtc(FilePath) : DateTime.MinValue;
-            if (stamp == loadedStamp && items.Count > 0) return;
+            if (stamp == loadedStamp && loadedPath == FilePath && items.Count > 0) return;
             items.Clear();
             if (File.Exists(FilePath))
             {
@@ -132,6 +133,7 @@ namespace VideoOS.Platform
                     items.Add(new KeyValuePair<Guid, Item>(Guid.Parse((string)e.Attribute("Plugin") ?? Guid.Empty.ToString()), Item.FromXElement(e)));
             }
             loadedStamp = stamp;
+            loadedPath = FilePath;
             EnsureServer();
         }
 
