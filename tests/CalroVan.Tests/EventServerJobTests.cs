@@ -88,7 +88,7 @@ namespace CalroVan.Tests
                 server.Command(KSDefinition.CommandPartitionArm, server.Child("House"));
                 Assert.True(server.Panel.WaitFor(l => l.Contains("CMD_ARM_PARTITION") && l.Contains("OK")));
                 Assert.True(HostPrinted("[audit]"));
-                Assert.True(Eventually(() => server.Records().Count(l => l.Contains("House")) >= 2));
+                Assert.True(server.Recorded("|House|cmdPartition|cmdPartitionArm") && server.Recorded("|House|cmdPartitionArm|OK"));
             }
         }
 
