@@ -154,14 +154,20 @@ namespace CalroVan.Tests
             {
                 object reply = null;
                 var receiver = EnvironmentManager.Instance.RegisterReceiver((m, d, s) => reply = m.Data, new MessageIdFilter(KSDefinition.EventServerMessage));
+                var culture = System.Threading.Thread.CurrentThread.CurrentUICulture;
                 try
                 {
+                    System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("it-IT");
                     server.Definition.SendEventServerRequest(KSDefinition.RefreshConfigurationsRequest);
                     Assert.True(Eventually(() => reply != null));
                     Assert.Equal(Helper.resMgr.GetString("msgReloadDataCompleted"), reply);
-                    Assert.Equal(Helper.resMgr.GetString("cmdPartitionArm"), KSDefinition.PartitionContextMenu[0].DisplayName);
+                    Assert.Equal(Languages.Lang_IT.cmdPartitionArm, KSDefinition.PartitionContextMenu[0].DisplayName);
                 }
-                finally { EnvironmentManager.Instance.UnRegisterReceiver(receiver); }
+                finally
+                {
+                    System.Threading.Thread.CurrentThread.CurrentUICulture = culture;
+                    EnvironmentManager.Instance.UnRegisterReceiver(receiver);
+                }
             }
         }
 
