@@ -74,6 +74,7 @@ namespace Host
             detail.Controls.Clear();
             shownManager = manager;
             if (control == null) return;
+            (control as VideoOS.Platform.Admin.ItemNodeUserControl)?.Init(null);
             control.Dock = DockStyle.Fill;
             detail.Controls.Add(control);
         }

@@ -24,10 +24,10 @@ namespace Host
             if (args.Length > 1)
                 Environment.SetEnvironmentVariable("VIDEOOS_CONFIGURATION", System.IO.Path.GetFullPath(args[1]));
 
+            EnvironmentManager.Instance.EnvironmentType = args[0] == "service" ? EnvironmentType.Service : EnvironmentType.Administration;
             var definition = new KSDefinition();
             if (args[0] == "service")
             {
-                EnvironmentManager.Instance.EnvironmentType = EnvironmentType.Service;
                 definition.Init();
                 InitItemManagers(definition.ItemNodes);
                 foreach (var plugin in definition.BackgroundPlugins)
@@ -41,7 +41,6 @@ namespace Host
                 return 0;
             }
 
-            EnvironmentManager.Instance.EnvironmentType = EnvironmentType.Administration;
             Application.EnableVisualStyles();
             using (var window = new ManagementWindow(definition))
             {

@@ -515,7 +515,7 @@ namespace CalroVan.Admin
             output.WriteEndElement();
             output.WriteEndDocument();
             output.Close();
-            return Encoding.UTF8.GetString(memoryStream.GetBuffer());
+            return Encoding.UTF8.GetString(memoryStream.ToArray());
         }
         /// <summary>
         /// Retrieve command validation state

@@ -290,10 +290,10 @@ namespace CalroVan.Admin
                 EventServerControl.Instance.ItemStatusChanged(item);
             }
 
-            // Licensing runs only after a successful save and only in the Normal environment.
+            // Licensing runs only after a successful save and only in the Administration environment.
             // IS_LICENSED_KEY is written as "True" or "False" to mirror item.Enabled.
             if (bResult)
-                if (EnvironmentManager.Instance.EnvironmentType.Equals(EnvironmentType.Normal))
+                if (EnvironmentManager.Instance.EnvironmentType.Equals(EnvironmentType.Administration))
                 {
                     if (item.Enabled)
                     {

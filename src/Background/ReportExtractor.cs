@@ -375,7 +375,7 @@ namespace CalroVan.Background
                 System.DateTime date;
                 // On a failed parse Timestamp stays MinValue. That also pulls FirstRecordDate down
                 // to MinValue in ReadEventRecords.
-                if (System.DateTime.TryParse(parti[1], out date))
+                if (System.DateTime.TryParseExact(parti[1], "dd/MM/yyyy HH:mm:ss.fff", System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out date))
                     Event.Timestamp = date;
 
                 Event.SystemName = parti[2];

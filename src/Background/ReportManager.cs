@@ -408,7 +408,7 @@ namespace CalroVan.Background
                     recordEvent.EventStatus = Started ? Sistema.Centrale.Status.SystemFreeze : "eventStatusDisactive";
                     messageDescription = ResourceManager.GetString("eventTypeFreeze");
                     messageId = Guid.Empty;
-                    messageTranslated = ResourceManager.GetString("eventTypeFreezeChange");
+                    messageTranslated = string.Format(ResourceManager.GetString("eventTypeFreezeChange"), recordEvent.EventStatus);
                     recordType = KSBackgroundPlugin.RecordType.Freeze;
                     break;
                 case Events.Lost:
@@ -453,7 +453,7 @@ namespace CalroVan.Background
 
             // A new uppercase GUID per line is the key ReportExtractor uses to report each line
             // once. In this format '/' and ':' become the current culture's separators, and the
-            // reader parses them back with DateTime.TryParse. A '|' inside a panel or element name
+            // reader parses them back with the same format. A '|' inside a panel or element name
             // shifts the fields when read back. The RecordType value is appended as one character,
             // for example 3 becomes U+0003, and the reader strips it when its code is 1 to 10.
             var LogElement = string.Format("{0}|{1}|{2}|{3}|{4}|{5}|{6}", System.Guid.NewGuid().ToString().ToUpper(), recordEvent.Timestamp.ToString("dd/MM/yyyy HH:mm:ss.fff"),

@@ -116,6 +116,7 @@ namespace CalroVan.Tests
         {
             using (var server = new EventServer())
             {
+                System.Threading.Thread.Sleep(2000);          // the installer edits the programming once the server has settled
                 server.Panel.Type("PRG_ZONES {\"ID\":\"2\",\"DES\":\"Kitchen door\"}");
                 Assert.True(Eventually(() => server.Reload(server.PanelItem).Properties["ConfigReloaded"] == "TRUE", 30));
                 Assert.Contains(Configuration.Instance.AllItems(), i => i.Name == "Kitchen door");

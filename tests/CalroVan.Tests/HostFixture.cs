@@ -41,6 +41,8 @@ namespace CalroVan.Tests
                 Folder = Path.Combine(Path.GetTempPath(), "calrovan-tests", Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(Folder);
                 Environment.SetEnvironmentVariable("VIDEOOS_CONFIGURATION", Path.Combine(Folder, "configuration.xml"));
+                // A fresh management server: no panel holds units of the run's one trial licence.
+                KSDefinition._myLicense?.ItemIdentifications.Clear();
             }
             EnvironmentManager.Instance.EnvironmentType = environment;
             // The event server has no UI thread: drop the one a management-client part of the test left.

@@ -14,8 +14,8 @@ namespace CalroVan.Tests
             var fqid = new FQID(EnvironmentManager.Instance.MasterSite.ServerId, Guid.Empty, Guid.NewGuid(), FolderType.No, KSDefinition.SecurityPanelKind);
             var add = manager.GenerateAddUserControl(null, fqid);
             Ui.Type(add, "txtName", name);
-            if (!manager.ValidateAddUserControl(add)) return null;
-            return manager.CreateItem(null, fqid, add);
+            using (HostFixture.AnswerDialogs(System.Windows.Forms.DialogResult.OK))
+                return manager.ValidateAddUserControl(add) ? manager.CreateItem(null, fqid, add) : null;
         }
 
         public static bool SaveSettings(Item panel, string ip, int port)
