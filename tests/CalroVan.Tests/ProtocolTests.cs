@@ -98,6 +98,23 @@ namespace CalroVan.Tests
         }
 
         [Fact]
+        public void CheckConnectionRefusesAPanelBeyondTheLicenceCounter()
+        {
+            using (var panel = new PanelFixture())
+            {
+                HostFixture.Start(EnvironmentType.Administration);
+                var license = KSDefinition._myLicense;
+                while (license.ItemIdentifications.Count < license.Counter - 1)
+                    license.ItemIdentifications.Add(new VideoOS.Platform.License.LicenseItem { Id = Guid.NewGuid().ToString() });
+                var item = PanelSetup.AddPanel("Beyond the licence");
+                PanelSetup.SaveSettings(item, "127.0.0.1", panel.Port);
+                var system = SecurityPanelItemManager.Instance.GetItems().Single().Properties["SystemData"].FromXML<SecuritySystem>();
+                Assert.Equal("", system.Centrale.Config.Model);
+                Assert.Equal(license.Counter - 1, license.ItemIdentifications.Count);
+            }
+        }
+
+        [Fact]
         public void M5_DownloadCreatesTheChildItemsAndPeripherals()
         {
             using (var panel = new PanelFixture())
