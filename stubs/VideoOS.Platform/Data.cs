@@ -22,7 +22,6 @@ namespace VideoOS.Platform.Data
         public EventSource Source { get; set; }
         public Guid MessageId { get; set; }
         public string CustomTag { get; set; }
-        public ushort Priority { get; set; }
     }
 
     public class BaseEvent
@@ -32,11 +31,7 @@ namespace VideoOS.Platform.Data
 
     public class EventData : BaseEvent { }
 
-    public class AnalyticsEvent : BaseEvent
-    {
-        public string Description { get; set; }
-        public string Location { get; set; }
-    }
+    public class AnalyticsEvent : BaseEvent { }
 
     public class EventGroup
     {
@@ -51,8 +46,6 @@ namespace VideoOS.Platform.Data
         public string Message { get; set; }
         public Guid DefaultSourceKind { get; set; }
         public List<Guid> SourceKinds { get; set; }
-        public List<string> StateGroupId { get; set; }
-        public string State { get; set; }
     }
 }
 

@@ -12,7 +12,6 @@ namespace VideoOS.Platform.Messaging
         public string MessageId { get; set; }
         public object Data { get; set; }
         public FQID RelatedFQID { get; set; }
-        public object ExternalMessageSourceEndPoint { get; set; }
         public string Reason { get; set; }
 
         public Message(string messageId) { MessageId = messageId; }

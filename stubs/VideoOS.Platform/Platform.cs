@@ -13,11 +13,9 @@ namespace VideoOS.Platform
 {
     public enum EnvironmentType { Normal, Service, Administration, SmartClient, Standalone, ServerSingel, TaskAgent }
 
-    public enum FolderType { No, SystemDefined, UserDefined }
+    public enum FolderType { No, SystemDefined }
 
-    public enum ItemsAllowed { None, One, Many }
-
-    public enum SecurityLevel { Allow, Deny }
+    public enum ItemsAllowed { Many }
 
     public static class Kind
     {
@@ -29,8 +27,6 @@ namespace VideoOS.Platform
     public class ServerId
     {
         public Guid Id { get; set; }
-        public string ServerType { get; set; } = "Local";
-        public string ServerHostname { get; set; } = "localhost";
     }
 
     public class FQID
@@ -234,8 +230,6 @@ namespace VideoOS.Platform
         {
             lock (sync) { Load(); return items.Where(p => p.Value.FQID.Kind == kind).Select(p => Copy(p.Value)).ToList(); }
         }
-
-        public Item GetItem(Guid serverId, Guid objectId, Guid kind) => Find(objectId);
 
         /// <summary>Every item of the configuration (what the host's own tools list).</summary>
         public List<Item> AllItems()

@@ -12,7 +12,7 @@ using VideoOS.Platform.Data;
 
 namespace VideoOS.Platform
 {
-    public enum Category { Text, Unknown, Camera, Server }
+    public enum Category { Text }
 
     public class SecurityAction
     {
@@ -144,7 +144,7 @@ namespace VideoOS.Platform.Admin
 {
     public enum OperationalState { Ok, OkActive, Running, Starting, Success, Warning, Error, Disabled, NonOperational, Unknown }
 
-    public enum AdminPlacementHint { General, Devices, Root }
+    public enum AdminPlacementHint { General }
 
     public class ItemNodeUserControl : System.Windows.Forms.UserControl
     {
@@ -187,7 +187,7 @@ namespace VideoOS.Platform.UI
 
 namespace VideoOS.Platform.Client
 {
-    public enum WorkSpaceState { Normal, Setup }
+    public enum WorkSpaceState { Normal }
 
     public class ViewItemWpfUserControl : System.Windows.Controls.UserControl
     {

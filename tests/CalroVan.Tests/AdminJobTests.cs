@@ -112,18 +112,20 @@ namespace CalroVan.Tests
             Configuration.Instance.SaveItemConfiguration(KSDefinition.KSPluginId, other);
             var console = Console.Out;
             var shown = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(shown));
+            var writer = TextWriter.Synchronized(shown);
+            Func<string> text = () => { lock (writer) return shown.ToString(); };   // the synchronized writer locks itself
+            Console.SetOut(writer);
             var license = KSDefinition._myLicense;
             string greeting = string.Format(Helper.resMgr.GetString("msgGreetings_2"), 8, license.ItemIdentifications.Count);
             try
             {
                 Definition = HostFixture.Start(EnvironmentType.Administration, keepConfiguration: true);
-                for (int i = 0; i < 300 && !shown.ToString().Contains(greeting); i++) Thread.Sleep(100);
+                for (int i = 0; i < 300 && !text().Contains(greeting); i++) Thread.Sleep(100);
             }
             finally { Console.SetOut(console); }
 
             Assert.True(license.TrialMode);
-            Assert.Contains(Helper.resMgr.GetString("msgGreetings_1") + Environment.NewLine + Environment.NewLine + greeting, shown.ToString());
+            Assert.Contains(Helper.resMgr.GetString("msgGreetings_1") + Environment.NewLine + Environment.NewLine + greeting, text());
             Assert.Contains(license.ItemIdentifications, l => l.Id == panel.FQID.ObjectId.ToString());
             var node = Definition.ItemNodes.Single();
             Assert.Equal(new[] { KSDefinition.PartitionKind, KSDefinition.ZoneKind, KSDefinition.OutKind, KSDefinition.ScenarioKind }, node.Children.Select(c => c.Kind));
