@@ -29,6 +29,9 @@ namespace CalroVan.Tests
                 Definition = Start(EnvironmentType.Service, keepConfiguration: true);
                 Definition.BackgroundPlugins.ForEach(p => p.Init());
                 Assert.True(Panel.WaitFor(l => l.Contains("REGISTER_ACK")));
+                // The server settles (its first connection checks run) before the panel or an operator acts.
+                Assert.True(Eventually(() => ((Protocol.KS_WSOCK)KSBackgroundPlugin.ManagedSystems.Single().ProtocolInstance).RealtimeReceiver?.IsRealtimeMode == true));
+                System.Threading.Thread.Sleep(1500);
             }
 
             public Item Child(string name) => Configuration.Instance.AllItems().Single(i => i.Name == name);
@@ -116,7 +119,6 @@ namespace CalroVan.Tests
         {
             using (var server = new EventServer())
             {
-                System.Threading.Thread.Sleep(2000);          // the installer edits the programming once the server has settled
                 server.Panel.Type("PRG_ZONES {\"ID\":\"2\",\"DES\":\"Kitchen door\"}");
                 Assert.True(Eventually(() => server.Reload(server.PanelItem).Properties["ConfigReloaded"] == "TRUE", 30));
                 Assert.Contains(Configuration.Instance.AllItems(), i => i.Name == "Kitchen door");
