@@ -2336,12 +2336,12 @@ namespace CalroVan.Protocol
         }
 
         /// <summary>
-        /// The single consumer of ChangesQueue. It runs on its own task for the life of the object,
-        /// has no exit path and sleeps 100 ms whenever the queue is empty.
+        /// The single consumer of ChangesQueue. It runs on its own task until the object is
+        /// disposed and sleeps 100 ms whenever the queue is empty.
         /// </summary>
         private void ProcessChanges()
         {
-            while (true)
+            while (!IsDisposed)
             {
                 // Count is read outside the lock. This holds only because this loop is the only
                 // code that dequeues, so a non-zero count cannot fall to zero before the Dequeue

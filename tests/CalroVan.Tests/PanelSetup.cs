@@ -41,6 +41,7 @@ namespace CalroVan.Tests
 
         public static Item Download(Item panel)
         {
+            using (HostFixture.AnswerDialogs(System.Windows.Forms.DialogResult.OK))
             using (var download = new DownloadConfig(panel))
                 Ui.Press(download, "btnOK_Click");
             SecurityPanelItemManager.Instance.SaveItem(panel);
