@@ -2466,6 +2466,7 @@ namespace CalroVan.Background
 								if (response != null)
 								{
 									Logger.Log(Logger.LogMsgType.Info, $"Answer: {response.ToString()}");
+									response.Close();
 								}
 							}
 							catch (Exception err)
@@ -2484,6 +2485,7 @@ namespace CalroVan.Background
 									if (response != null)
 									{
 										Logger.Log(Logger.LogMsgType.Info, $"Answer: {response.ToString()}");
+										response.Close();
 									}
 								}
 								catch (Exception err)
@@ -2549,6 +2551,7 @@ namespace CalroVan.Background
 				if (response != null)
 				{
 					Logger.Log(Logger.LogMsgType.Info, $"Answer: {response.ToString()}");
+					response.Close();
 				}
 			}
 			catch (Exception err)
@@ -2566,6 +2569,7 @@ namespace CalroVan.Background
 					if (response != null)
 					{
 						Logger.Log(Logger.LogMsgType.Info, $"Answer: {response.ToString()}");
+						response.Close();
 					}
 				}
 				catch (Exception err)

@@ -19,19 +19,26 @@ namespace CalroVan.Tests
         {
             public readonly PanelFixture Panel;
             public readonly KSDefinition Definition;
-            public readonly Item PanelItem;
+            public Item PanelItem;
 
             public EventServer(int httpPort = 0, Action<Item> setup = null)
             {
                 Panel = new PanelFixture(httpPort);
+                try { Definition = Start(setup); }
+                catch { Panel.Dispose(); throw; }
+            }
+
+            KSDefinition Start(Action<Item> setup)
+            {
                 PanelItem = PanelSetup.ConfiguredPanel(Panel, "Panel " + Guid.NewGuid().ToString("N").Substring(0, 6));
                 setup?.Invoke(PanelItem);
-                Definition = Start(EnvironmentType.Service, keepConfiguration: true);
-                Definition.BackgroundPlugins.ForEach(p => p.Init());
+                var definition = HostFixture.Start(EnvironmentType.Service, keepConfiguration: true);
+                definition.BackgroundPlugins.ForEach(p => p.Init());
                 Assert.True(Panel.WaitFor(l => l.Contains("REGISTER_ACK")));
                 // The server settles (its first connection checks run) before the panel or an operator acts.
                 Assert.True(Eventually(() => ((Protocol.KS_WSOCK)KSBackgroundPlugin.ManagedSystems.Single().ProtocolInstance).RealtimeReceiver?.IsRealtimeMode == true));
                 System.Threading.Thread.Sleep(1500);
+                return definition;
             }
 
             public Item Child(string name) => Configuration.Instance.AllItems().Single(i => i.Name == name);
@@ -186,11 +193,14 @@ namespace CalroVan.Tests
                 ZoneItemManager.Instance.SaveItem(zone);
             }))
             {
-                EnvironmentManager.Instance.PostMessage(new Message(MessageId.Server.NewEventIndication, trigger.FQID, new VideoOS.Platform.Data.BaseEvent
+                for (int fired = 1; fired <= 3; fired++)       // each time the event fires, not only while connections are free
                 {
-                    EventHeader = new VideoOS.Platform.Data.EventHeader { Name = "External Event", Type = "UserDefinedEvent", Timestamp = DateTime.Now, Source = new VideoOS.Platform.Data.EventSource { FQID = trigger.FQID, Name = trigger.Name } }
-                }));
-                Assert.True(server.Panel.WaitFor(l => l.Contains("GET /ZONES/6/ALARM")));
+                    EnvironmentManager.Instance.PostMessage(new Message(MessageId.Server.NewEventIndication, trigger.FQID, new VideoOS.Platform.Data.BaseEvent
+                    {
+                        EventHeader = new VideoOS.Platform.Data.EventHeader { Name = "External Event", Type = "UserDefinedEvent", Timestamp = DateTime.Now, Source = new VideoOS.Platform.Data.EventSource { FQID = trigger.FQID, Name = trigger.Name } }
+                    }));
+                    Assert.True(Eventually(() => server.Panel.Count(l => l.Contains("GET /ZONES/6/ALARM")) == fired));
+                }
             }
         }
     }

@@ -45,6 +45,8 @@ namespace CalroVan.Tests
         /// <summary>Types a line on the panel, as a sensor or the installer would.</summary>
         public void Type(string line) => process.StandardInput.WriteLine(line);
 
+        public int Count(Func<string, bool> match) { lock (lines) return lines.Count(match); }
+
         public bool WaitFor(Func<string, bool> match, int seconds = 20)
         {
             for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < seconds; Thread.Sleep(100))
