@@ -19,28 +19,24 @@ namespace CalroVan.Tests
 {
     /// <summary>
     /// A management client started on a fresh configuration, driven as the example host drives it.
-    /// Host lines and audit lines are collected in Lines; what a test changes is put back after it.
+    /// What the host prints from the test's start on is read from HostFixture.HostLines; what a test changes is put back after it.
     /// </summary>
     public abstract class AdminTest : IDisposable
     {
         protected KSDefinition Definition;
-        protected readonly List<string> Lines = new List<string>();
         readonly EnvironmentType environment = EnvironmentManager.Instance.EnvironmentType;
-        readonly Action<string> output;
+        readonly int firstLine;
         readonly string[] denied = SecurityAccess.DeniedActions.ToArray();
         readonly CultureInfo culture = Thread.CurrentThread.CurrentCulture;
 
         protected AdminTest()
         {
-            _ = HostFixture.Folder;                                  // its static constructor sets the host's output
-            output = EnvironmentManager.Instance.Output;
-            EnvironmentManager.Instance.Output = line => { lock (Lines) Lines.Add(line); output(line); };
+            lock (HostFixture.HostLines) firstLine = HostFixture.HostLines.Count;
             Definition = HostFixture.Start(EnvironmentType.Administration);
         }
 
         public virtual void Dispose()
         {
-            EnvironmentManager.Instance.Output = output;
             EnvironmentManager.Instance.EnvironmentType = environment;
             SecurityAccess.DeniedActions.Clear();
             SecurityAccess.DeniedActions.UnionWith(denied);
@@ -52,7 +48,10 @@ namespace CalroVan.Tests
         protected static ItemManager[] Children =>
             new ItemManager[] { ZoneItemManager.Instance, PartitionItemManager.Instance, OutItemManager.Instance, ScenarioItemManager.Instance };
 
-        protected string[] Audit(string text) { lock (Lines) return Lines.Where(l => l.StartsWith("[audit]") && l.Contains(text)).ToArray(); }
+        protected string[] Audit(string text)
+        {
+            lock (HostFixture.HostLines) return HostFixture.HostLines.Skip(firstLine).Where(l => l.StartsWith("[audit]") && l.Contains(text)).ToArray();
+        }
 
         protected static Item AddPanel(string name) => PanelSetup.AddPanel(name);
 
