@@ -119,7 +119,7 @@ namespace CalroVan.Tests
             try
             {
                 Definition = HostFixture.Start(EnvironmentType.Administration, keepConfiguration: true);
-                for (int i = 0; i < 300 && !text().Contains(greeting); i++) Thread.Sleep(100);
+                HostFixture.Eventually(() => text().Contains(greeting), 30);
             }
             finally { Console.SetOut(console); }
 
