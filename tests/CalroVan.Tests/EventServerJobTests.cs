@@ -18,27 +18,26 @@ namespace CalroVan.Tests
         sealed class EventServer : IDisposable
         {
             public readonly PanelFixture Panel;
-            public readonly KSDefinition Definition;
+            public KSDefinition Definition;
             public Item PanelItem;
 
             public EventServer(int httpPort = 0, Action<Item> setup = null)
             {
                 Panel = new PanelFixture(httpPort);
-                try { Definition = Start(setup); }
-                catch { Panel.Dispose(); throw; }
+                try { Start(setup); }
+                catch { Dispose(); throw; }             // a start that fails leaves no server running into the next test
             }
 
-            KSDefinition Start(Action<Item> setup)
+            void Start(Action<Item> setup)
             {
                 PanelItem = PanelSetup.ConfiguredPanel(Panel, "Panel " + Guid.NewGuid().ToString("N").Substring(0, 6));
                 setup?.Invoke(PanelItem);
-                var definition = HostFixture.Start(EnvironmentType.Service, keepConfiguration: true);
-                definition.BackgroundPlugins.ForEach(p => p.Init());
+                Definition = HostFixture.Start(EnvironmentType.Service, keepConfiguration: true);
+                Definition.BackgroundPlugins.ForEach(p => p.Init());
                 Assert.True(Panel.WaitFor(l => l.Contains("REGISTER_ACK")));
                 // The server settles (its first connection checks run) before the panel or an operator acts.
                 Assert.True(Eventually(() => ((Protocol.KS_WSOCK)KSBackgroundPlugin.ManagedSystems.Single().ProtocolInstance).RealtimeReceiver?.IsRealtimeMode == true));
                 System.Threading.Thread.Sleep(1500);
-                return definition;
             }
 
             public Item Child(string name) => Configuration.Instance.AllItems().Single(i => i.Name == name);
@@ -60,8 +59,8 @@ namespace CalroVan.Tests
 
             public void Dispose()
             {
-                Definition.BackgroundPlugins.ForEach(p => p.Close());
-                Definition.Close();
+                Definition?.BackgroundPlugins.ForEach(p => p.Close());
+                Definition?.Close();
                 Panel.Dispose();
             }
         }
