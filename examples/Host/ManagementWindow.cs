@@ -2,7 +2,10 @@
 // selected item's detail control, Add / Delete / Save, Tools > Options and the plug-in's own page.
 using System;
 using System.Drawing;
+using System.Globalization;
+using System.Linq;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using VideoOS.Platform;
 
 namespace Host
@@ -10,7 +13,7 @@ namespace Host
     class ManagementWindow : Form
     {
         readonly PluginDefinition definition;
-        readonly TreeView tree = new TreeView { Dock = DockStyle.Left, Width = 280, HideSelection = false };
+        readonly TreeView tree = new TreeView { Dock = DockStyle.Left, Width = 280, HideSelection = false, ShowNodeToolTips = true };
         readonly Panel detail = new Panel { Dock = DockStyle.Fill, AutoScroll = true };
         ItemManager shownManager;
 
@@ -66,7 +69,11 @@ namespace Host
             var control = node.ItemManager.GenerateDetailUserControl();
             Show(control, node.ItemManager);
             node.ItemManager.FillUserControl(node.ItemManager.GetItem(item.FQID) ?? item);
-            detail.Text = $"{item.Name}: {node.ItemManager.GetOperationalState(item)}";
+            Text = $"Management Client - {definition.Name} - {item.Name}: {node.ItemManager.GetOperationalState(item)}";
+            // The status details as the host's tooltip over the item: one "name: value" line a detail.
+            string details = node.ItemManager.GetItemStatusDetails(item, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
+            treeNode.ToolTipText = string.IsNullOrEmpty(details) ? "" : string.Join(Environment.NewLine,
+                XDocument.Parse(details).Descendants("detail").Select(d => $"{d.Attribute("detailname")?.Value}: {d.Element("detail_string")?.Value}"));
         }
 
         void Show(Control control, ItemManager manager)

@@ -1,7 +1,7 @@
 // Stand-in for the lares 4.0 intrusion-alarm panel (a device that can't be had here); it is NOT
 // the real panel firmware. It speaks the protocol as the plug-in's own code uses it
 // (shared/PROTOCOL.md): a WebSocket server on 127.0.0.1 at /SoldabexWsock/ with subprotocol
-// KS_WSOCK, plus a plain HTTP port that prints the IP-zone requests it gets.
+// KS_WSOCK, plus a plain HTTP port that prints the IP-zone requests it gets and applies them.
 //
 //   LaresPanel <port> <programming.json> [--http-port N]      (N defaults to 69)
 //
@@ -15,6 +15,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -135,7 +136,8 @@ namespace LaresPanel
             }
         }
 
-        // IP zones: the plug-in sends GET /ZONES/{id}/ALARM and /RESTORE here; print and answer 200.
+        // IP zones: the plug-in sends GET /ZONES/{id}/ALARM and /RESTORE here; print, put the zone in
+        // alarm (STA "A") or restore it ("R") as a typed STATUS_ZONES line does, and answer 200.
         static async Task HttpLoop(TcpListener http)
         {
             while (true)
@@ -150,6 +152,8 @@ namespace LaresPanel
                         string first = await reader.ReadLineAsync(), header;
                         do header = await reader.ReadLineAsync(); while (!string.IsNullOrEmpty(header));
                         Log($"HTTP {first}");
+                        var m = Regex.Match(first ?? "", @"^GET /ZONES/(\w+)/(ALARM|RESTORE) ");
+                        if (m.Success) panel.Typed($"STATUS_ZONES {{\"ID\":\"{m.Groups[1].Value}\",\"STA\":\"{m.Groups[2].Value[0]}\"}}");
                         var reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/plain\r\nContent-Length: 2\r\nConnection: close\r\n\r\nOK");
                         await stream.WriteAsync(reply, 0, reply.Length);
                     }

@@ -181,7 +181,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void E8_UserDefinedEventTripsTheIpZone()
+        public void E8_UserDefinedEventTripsTheIpZoneAndAResetRestoresIt()
         {
             Item trigger = null;
             using (var server = new EventServer(httpPort: 69, setup: panel =>
@@ -200,6 +200,9 @@ namespace CalroVan.Tests
                     }));
                     Assert.True(Eventually(() => server.Panel.Count(l => l.Contains("GET /ZONES/6/ALARM")) == fired));
                 }
+                Assert.True(server.Recorded("|Camera line crossing|eventTypeAlarm|eventStatusActive"));   // the panel put the zone in alarm
+                server.Command(KSDefinition.CommandSecurityPanelResetAlarms, server.PanelItem);
+                Assert.True(server.Panel.WaitFor(l => l.Contains("GET /ZONES/6/RESTORE")));
             }
         }
     }
