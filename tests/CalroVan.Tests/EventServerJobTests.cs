@@ -203,6 +203,7 @@ namespace CalroVan.Tests
                 Assert.True(server.Recorded("|Camera line crossing|eventTypeAlarm|eventStatusActive"));   // the panel put the zone in alarm
                 server.Command(KSDefinition.CommandSecurityPanelResetAlarms, server.PanelItem);
                 Assert.True(server.Panel.WaitFor(l => l.Contains("GET /ZONES/6/RESTORE")));
+                Assert.True(server.Recorded("|cmdSecurityPanelResetAlarm|OK"));               // the reset ends before the server closes
             }
         }
     }
