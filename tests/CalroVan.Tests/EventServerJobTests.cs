@@ -127,6 +127,7 @@ namespace CalroVan.Tests
             {
                 server.Panel.Type("PRG_ZONES {\"ID\":\"2\",\"DES\":\"Kitchen door\"}");
                 Assert.True(Eventually(() => server.Reload(server.PanelItem).Properties["ConfigReloaded"] == "TRUE", 30));
+                Assert.True(Eventually(() => server.Panel.Count(l => l.Contains("REGISTER_ACK")) >= 2));   // the reload ends by restarting the panel
                 Assert.Contains(Configuration.Instance.AllItems(), i => i.Name == "Kitchen door");
             }
         }
