@@ -141,7 +141,7 @@ namespace CalroVan
         internal static Guid PartitionIconDisarmedID = new Guid("226B4E80-4A68-4141-B08D-2521E1F647D8");
         internal static Dictionary<Guid, System.Drawing.Icon> PartitionMapIcon = new Dictionary<Guid, System.Drawing.Icon>()
         {
-            { PartitionIconQuietID,      Properties.Resources.icoPartitionArmed },
+            { PartitionIconQuietID,      Properties.Resources.icoPartitionDisarmed },
             { PartitionIconDisabledID,   Properties.Resources.icoPartitionDisabled },
             { PartitionIconAlarmID,      Properties.Resources.icoPartitionAlarm },
             { PartitionIconTamperingID,  Properties.Resources.icoPartitionTampering },

@@ -23,6 +23,7 @@ namespace CalroVan.Admin
     {
         private Item CurrentSecurityPanel;
         private SecuritySystem CurrentSystem;
+        private string PreviousSystemData;
         private IContainer components;
 
         public DownloadConfig(Item SecurityPanel)
@@ -37,6 +38,7 @@ namespace CalroVan.Admin
             this.GridViewDownload.Columns[2].HeaderText = Helper.resMgr.GetString("ConfigDownloadPrevious");
 
             CurrentSecurityPanel = SecurityPanel;
+            PreviousSystemData = CurrentSecurityPanel.Properties["SystemData"];
             // A missing or empty SystemData starts from an empty system, so every Previous count
             // is 0.
             if (!string.IsNullOrEmpty(CurrentSecurityPanel.Properties["SystemData"]))
@@ -168,10 +170,12 @@ namespace CalroVan.Admin
         }
 
         /// <summary>
-        /// Closes the dialog with Abort.
+        /// Puts back the panel item's SystemData as it was before the download, and closes the
+        /// dialog with Abort.
         /// </summary>
         private void btnAbort_Click(object sender, EventArgs e)
         {
+            CurrentSecurityPanel.Properties["SystemData"] = PreviousSystemData;
             DialogResult = DialogResult.Abort;
         }
 

@@ -128,8 +128,13 @@ namespace CalroVan.Admin
 
         private void pBoxDeleteTrigger_Click(object sender, EventArgs e)
         {
-            // Index -1 goes through SelectedIndexChanged, which clears the stored trigger.
-            cBoxTriggers.SelectedIndex = -1;
+            // Index -1 goes through SelectedIndexChanged, which clears the stored trigger. A list
+            // already unselected (its event renamed or removed) raises no change, so the handler
+            // is called directly.
+            if (cBoxTriggers.SelectedIndex == -1)
+                cBoxTriggers_SelectedIndexChanged(sender, e);
+            else
+                cBoxTriggers.SelectedIndex = -1;
         }
 
         

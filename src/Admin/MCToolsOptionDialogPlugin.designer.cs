@@ -57,7 +57,8 @@ namespace CalroVan.Admin
                 }
                 catch (Exception)
                 {
-
+                    // Not saved: the dialog stays open.
+                    return false;
                 }
             }
 

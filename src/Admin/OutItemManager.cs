@@ -491,7 +491,7 @@ namespace CalroVan.Admin
                 }
 
                 SecuritySystem mySystemData = item.GetParent().Properties["SystemData"].FromXML<SecuritySystem>();
-                Output myOutObject = mySystemData.ElencoUscite.Find(X => X.ItemID.Equals(item.FQID.ObjectId));
+                Output myOutObject = mySystemData?.ElencoUscite.Find(X => X.ItemID.Equals(item.FQID.ObjectId));
                 if (myOutObject != null)
                 {
                     output.WriteStartElement("detail");
@@ -603,7 +603,8 @@ namespace CalroVan.Admin
             }
             // The name typed in the control replaces the item's name before saving.
             CurrentItem.Name = GetItemName();
-            this.SaveItem(CurrentItem);
+            if (!this.SaveItem(CurrentItem))
+                return false;
 
             //To force Client refresh
             var parent = CurrentItem.GetParent();

@@ -533,7 +533,7 @@ namespace CalroVan.Admin
                 if (parentItem != null)
                 {
                     SecuritySystem systemPanel = parentItem.Properties["SystemData"].FromXML<SecuritySystem>();
-                    partition = systemPanel.ElencoPartizioni.Find(X => X.ItemID.Equals(item.FQID.ObjectId));
+                    partition = systemPanel?.ElencoPartizioni.Find(X => X.ItemID.Equals(item.FQID.ObjectId));
 
                     if (partition != null)
                     {
@@ -658,17 +658,18 @@ namespace CalroVan.Admin
         /// <summary>
         /// Saves the item edited in the User Control
         /// </summary>
-        /// <returns>false if there is no current item, true once it has been saved</returns>
+        /// <returns>false if there is no current item or its save failed, true once it has been saved</returns>
         public override bool ValidateAndSaveUserControl()
         {
             if (CurrentItem == null) return false;
 
             // Steps in order: take the name from the control, save the item, then stamp and save
-            // the parent panel, then audit, then refill. True is returned even if SaveItem
-            // reported failure.
+            // the parent panel, then audit, then refill. A failed SaveItem returns false before
+            // the parent is touched.
             CurrentItem.Name = GetItemName();
 
-            this.SaveItem(CurrentItem);
+            if (!this.SaveItem(CurrentItem))
+                return false;
 
             // A parent is required. A null parent throws on the next line, after the item has
             // already been saved.

@@ -437,7 +437,8 @@ namespace CalroVan.Admin
                 return false;
             }
             CurrentItem.Name = GetItemName();
-            SaveItem(CurrentItem);
+            if (!SaveItem(CurrentItem))
+                return false;
 
             Item parent = CurrentItem.GetParent();
             parent.Properties["LastUpdate"] = Helper.GetCurrentDateTime();

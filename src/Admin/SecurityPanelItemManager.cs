@@ -245,7 +245,7 @@ namespace CalroVan.Admin
                 Configuration.Instance.DeleteItemConfiguration(KSDefinition.KSPluginId, item);
                 Configuration.Instance.RefreshConfiguration(item.FQID.Kind);
                 EnvironmentManager.Instance.SendMessage(new VideoOS.Platform.Messaging.Message(MessageId.System.ApplicationRefreshTreeViewCommand) { Data = item.FQID.Kind });
-                AuditLogManager.DeleteSecurityPanel(CurrentItem);
+                AuditLogManager.DeleteSecurityPanel(item);
             }
         }
 
@@ -413,7 +413,7 @@ namespace CalroVan.Admin
             else
             {
                 // Throws if SYSTEM_DATA_KEY is missing.
-                SecurityPanel securityPanel = item.Properties[SYSTEM_DATA_KEY].FromXML<SecuritySystem>().Centrale;
+                SecurityPanel securityPanel = item.Properties[SYSTEM_DATA_KEY].FromXML<SecuritySystem>()?.Centrale;
                 if (securityPanel != null)
                 {
                     //Connection State

@@ -150,6 +150,9 @@ namespace CalroVan.Admin
                 }
             }
 
+            // The rows of the first pass and of earlier loads are released before they go.
+            for (int i = panelTriggers.Controls.Count - 1; i >= 0; i--)
+                panelTriggers.Controls[i].Dispose();
             panelTriggers.Controls.Clear();
             foreach (Item ipZone in ZoneItemManager.Instance.GetIpZones(CurrentSecurityPanel))
             {
@@ -244,9 +247,10 @@ namespace CalroVan.Admin
                 return;
             }
 
-            // KS_WSOCK is built from CurrentSystem, so the edited address, PINs and protocol must
-            // be copied in before connecting.
+            // KS_WSOCK is built from CurrentSystem, so the edited address, port, PINs and protocol
+            // must be copied in before connecting.
             CurrentSystem.Centrale.Config.IpAddress = txtIpAddress.Text;
+            CurrentSystem.Centrale.Config.IpPort = txtIpPort.Text;
             CurrentSystem.Centrale.Config.UserPIN = txtUserPIN.Text;
             CurrentSystem.Centrale.Config.InstallerPIN = txtInstallerPIN.Text;
             CurrentSystem.Centrale.Config.IsWSS = rbtTLS.Checked;
@@ -390,7 +394,8 @@ namespace CalroVan.Admin
                 ipZoneTriggerList[ipZoneTrigger.IpZone] = ipZoneTrigger.SelectedTrigger;
                 // A cleared selection is stored as an empty string, not removed.
                 ipZoneTrigger.IpZone.Properties["IpZoneTrigger"] = ipZoneTrigger.SelectedTrigger == null ? String.Empty : ipZoneTrigger.SelectedTrigger.Serialize();
-                ZoneItemManager.Instance.SaveItem(ipZoneTrigger.IpZone);
+                if (!ZoneItemManager.Instance.SaveItem(ipZoneTrigger.IpZone))
+                    MessageBox.Show(Helper.resMgr.GetString("msgResetConfig"), "VALSANO - lares 4.0", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (Exception) { ; }
         }

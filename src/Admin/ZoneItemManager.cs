@@ -539,8 +539,9 @@ namespace CalroVan.Admin
 
 
                     // panelItem is non-null here, because panelAttiva can only be true when a
-                    // parent exists. The SystemData property must be present.
-                    Zone z = Extension.MyExtensions.FromXML<SecuritySystem>(panelItem.Properties["SystemData"]).ElencoZone.Find(X => X.ItemID.Equals(item.FQID.ObjectId));
+                    // parent exists. The SystemData property must be present; unreadable data finds
+                    // no zone.
+                    Zone z = Extension.MyExtensions.FromXML<SecuritySystem>(panelItem.Properties["SystemData"])?.ElencoZone.Find(X => X.ItemID.Equals(item.FQID.ObjectId));
 
                     if (z != null)
                     {
@@ -757,15 +758,16 @@ namespace CalroVan.Admin
         /// <returns>True if put item config action succeeded</returns>
         public override bool ValidateAndSaveUserControl()
         {
-            // The zone is saved first. Then the parent panel gets a new LastUpdate stamp and is
-            // saved, and the control is refilled from the saved item. The zone must have a parent,
-            // or the stamp throws.
+            // The zone is saved first; a failed save returns false. Then the parent panel gets a
+            // new LastUpdate stamp and is saved, and the control is refilled from the saved item.
+            // The zone must have a parent, or the stamp throws.
             if (CurrentItem == null)
                 return false;
 
             CurrentItem.Name = GetItemName();
 
-            SaveItem(CurrentItem);
+            if (!SaveItem(CurrentItem))
+                return false;
 
             Item parent = CurrentItem.GetParent();
             parent.Properties["LastUpdate"] = Helper.GetCurrentDateTime();

@@ -44,7 +44,7 @@ namespace CalroVan.Background
             }
             Sistema = KSBackgroundPlugin.ManagedSystems.Find(X => X.SystemID.Equals(SystemID)).System;
             if (Sistema == null) return; //non dovrebbe accadere mai
-            Item itemParent = kind.Equals(KSDefinition.SecurityPanelKind) ? item : item.GetParent();
+            Item itemParent = kind.Equals(KSDefinition.SecurityPanelKind) ? item : item?.GetParent();
             if (itemParent == null) return;
 
             bool changed = false;

@@ -851,7 +851,7 @@ namespace CalroVan.Background
 					catch
 					{
 						Logger.Log(Logger.LogMsgType.Error, "Bad Event Data");
-						break;
+						continue;
 					}
 
 					if (!string.IsNullOrEmpty(itemName))

@@ -452,6 +452,9 @@ namespace CalroVan.Background
         {
             if (!IsDisposed)
             {
+                // Ends the polling that Start began.
+                Stop();
+                PeriodicTimer.Dispose();
                 IsDisposed = true;
             }
         }

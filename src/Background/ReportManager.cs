@@ -42,6 +42,8 @@ namespace CalroVan.Background
             Instance.EventPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + System.IO.Path.DirectorySeparatorChar + "KS_Data";
             Instance.CurrentEventFileDate = DateTime.Now;
             Instance.CurrentEventFile = Instance.EventPath + System.IO.Path.DirectorySeparatorChar + string.Format("{0:yyyyMMdd} - KS_Events.dat", Instance.CurrentEventFileDate);
+            // Creates the data folder on a machine where none exists yet, and today's file.
+            Instance.InitEventFilePath();
 
             Instance.LoopHasToStop = false;
             // New threads are foreground by default, so this one keeps the process alive until
@@ -73,7 +75,7 @@ namespace CalroVan.Background
             {
                 try
                 {
-                    var f = System.IO.File.CreateText(CurrentEventFile);
+                    using (System.IO.File.CreateText(CurrentEventFile)) { }
                 }
                 catch (Exception err)
                 {

@@ -61,8 +61,10 @@ namespace CalroVan.Client
             if (!CurrentItem.Properties.ContainsKey(KSDefinition.ITEM_GROUP_PROPERTY_KEY))
                 if (!CurrentItem.FQID.Kind.Equals(KSDefinition.PeripheralKind))
                 {
-                    CurrentItem = Configuration.Instance.GetItem(CurrentItem.FQID);
-                    if (CurrentItem == null) return;
+                    // An item no longer in the configuration keeps the one shown.
+                    Item configured = Configuration.Instance.GetItem(CurrentItem.FQID);
+                    if (configured == null) return;
+                    CurrentItem = configured;
                 }
 
             lblName.Content = CurrentItem.Name;

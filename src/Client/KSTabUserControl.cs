@@ -96,8 +96,8 @@ namespace CalroVan.Client
         {
             this.InitializeComponent();
 
-            // Only the first control becomes Instance; static callers such as CheckUpdateTrees and
-            // the extractor reach that one.
+            // Only the first control becomes Instance, until Close; static callers such as
+            // CheckUpdateTrees and the extractor reach that one.
             if (Instance == null)
                 Instance = this;
 
@@ -166,6 +166,10 @@ namespace CalroVan.Client
             // Deregister the receiver again
             EnvironmentManager.Instance.UnRegisterReceiver(ConfigurationChangedReceiverInstance);
             ConfigurationChangedReceiverInstance = null;
+
+            // The next view's Init takes its place as Instance.
+            if (Instance == this)
+                Instance = null;
         }
 
         //######################## RICEZIONE CONFIGURAZIONE MODIFICATA ########################
@@ -188,12 +192,13 @@ namespace CalroVan.Client
                 return null;
 
             // Disegno le proprietà dell'elemento selezionato
-            if (ShowedItem != null && TabStructure.IsSelected)
+            if (ShowedItem != null)
             {
-                // Control access is marshalled to the UI thread.
+                // Control access, the tab's state included, is marshalled to the UI thread.
                 ClientControl.Instance.CallOnUiThread(() =>
                 {
-                    ShowItemStatus(ShowedItem);
+                    if (TabStructure.IsSelected)
+                        ShowItemStatus(ShowedItem);
                 });
             }
 
@@ -392,7 +397,7 @@ namespace CalroVan.Client
                     {
                         TreeViewItem securityPanelNode = new TreeViewItem
                         {
-                            Header = new ElementItem(SecurityPanel, true),
+                            Header = new ElementItem(SecurityPanel, NotQuietState(SecurityPanel)),
                             IsExpanded = true,
                             Margin = new Thickness(0, 8, 0, 0)
                         };
@@ -451,11 +456,13 @@ namespace CalroVan.Client
 
                         if (SecurityPanel.Enabled) 
                         {
-                            // SystemData must hold the XML of a SecuritySystem for enabled panels.
+                            // SystemData holds the XML of a SecuritySystem for enabled panels. A
+                            // panel whose data is unreadable or lacks the central unit or a list is
+                            // left out; the next panels are still drawn.
                             SecuritySystem Sistema = SecurityPanel.Properties["SystemData"].FromXML<SecuritySystem>();
-                            SecurityPanel Centrale = Sistema.Centrale;
+                            SecurityPanel Centrale = Sistema?.Centrale;
                             if (Centrale == null)
-                                return;
+                                continue;
 
                             // Lista Elementi Centrale Presenti
                             List<Item> ZoneItems = ZoneItemManager.Instance.GetItems(SecurityPanel);
@@ -465,7 +472,7 @@ namespace CalroVan.Client
                             // Zone
                             List<Zone> ElencoZone = Sistema.ElencoZone;
                             if (ElencoZone == null)
-                                return;
+                                continue;
 
                             foreach (Item zoneItem in ZoneItems)
                             {
@@ -485,7 +492,7 @@ namespace CalroVan.Client
                             // Uscite
                             List<Output> ElencoUscite = Sistema.ElencoUscite;
                             if (ElencoUscite == null)
-                                return;
+                                continue;
 
                             foreach (Item OutItem in OutItems)
                             {
@@ -501,7 +508,7 @@ namespace CalroVan.Client
                             List<Item> PeriItems = PeripheralItemManager.Instance.GetItems(SecurityPanel);
                             List<Peripheral> ElencoPeriferiche = Sistema.ElencoPeriferiche;
                             if (ElencoPeriferiche == null)
-                                return;
+                                continue;
 
                             foreach (Item Item in PeriItems)
                             {
@@ -824,6 +831,8 @@ namespace CalroVan.Client
 
                         // In a full pass every group header is redrawn; in a targeted pass a group
                         // is redrawn only when its anomaly flag changes.
+                        // The flag follows all the group's elements, not only those just re-evaluated.
+                        HasAnomaly = elementGroupNode.Items.Cast<TreeViewItem>().Any(n => (n.Header as ElementItem).Instance.HasAnomaly);
                         if (ForAll || elementGroupItem.Instance.HasAnomaly != HasAnomaly)
                         {
                             elementGroupItem.Instance.HasAnomaly = HasAnomaly;
@@ -894,6 +903,8 @@ namespace CalroVan.Client
                                     }
                                 }
 
+                                // The flag follows all the group's elements, not only those just re-evaluated.
+                                HasAnomaly = subgroupItemNode.Items.Cast<TreeViewItem>().Any(n => (n.Header as ElementItem).Instance.HasAnomaly);
                                 if (ForAll || subgroupItem.Instance.HasAnomaly != HasAnomaly)
                                 {
                                     subgroupItem.Instance.HasAnomaly = HasAnomaly;
@@ -926,6 +937,8 @@ namespace CalroVan.Client
                                     break;
                             }
 
+                            // The flag follows all the group's elements, not only those just re-evaluated.
+                            HasAnomaly = elementGroupNode.Items.Cast<TreeViewItem>().Any(n => (n.Header as ElementItem).Instance.HasAnomaly);
                             if (ForAll || elementGroupItem.Instance.HasAnomaly != HasAnomaly)
                             {
                                 elementGroupItem.Instance.HasAnomaly = HasAnomaly;

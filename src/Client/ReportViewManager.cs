@@ -333,8 +333,8 @@ namespace CalroVan.Client
         }
 
         /// <summary>
-        /// May be raised off the UI thread. The list is added to and re-sorted here, newest first,
-        /// and then replaced by a new list. Control updates run inside CallOnUiThread. Events whose
+        /// May be raised off the UI thread. The list is copied with the new record, sorted newest
+        /// first, and the copy replaces it. Control updates run inside CallOnUiThread. Events whose
         /// type or status contains the word for command in the current UI language (COMANDO, or
         /// COMMAND for English) do not refresh the trees.
         /// </summary>
@@ -342,8 +342,9 @@ namespace CalroVan.Client
         {
             Logger.Log(Logger.LogMsgType.Info, "New Event Record Received: " + e.Evento.ElementName + " (" + e.Evento.ElementType + "), " + e.Evento.EventType + ": " + e.Evento.EventStatus);
 
-            AllEventRecords.Add(e.Evento);
-            AllEventRecords = AllEventRecords.OrderByDescending(X => X.Timestamp).ToList();
+            // A copy takes the new record, so a list the UI thread is enumerating never changes.
+            var records = new List<EventRecord>(AllEventRecords) { e.Evento };
+            AllEventRecords = records.OrderByDescending(X => X.Timestamp).ToList();
 
             // The lookup runs on the calling thread. Only the result is used inside the UI
             // callback.
@@ -436,6 +437,7 @@ namespace CalroVan.Client
                     KSTabUserControl.Instance.NameList.SelectionChanged -= Instance.FilterSelectionChanged;
                     KSTabUserControl.Instance.EventList.SelectionChanged -= Instance.FilterSelectionChanged;
                     KSTabUserControl.Instance.TimeInterval.DropDownClosed -= Instance.TimeIntervalChanged;
+                    KSTabUserControl.Instance.OnExportMenuActivated -= ExportMenuClick;
 
                     // Disposing also disposes the shared ReportExtractor.
                     ReportExtractor.Instance?.Dispose();

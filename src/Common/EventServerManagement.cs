@@ -44,8 +44,15 @@ namespace CalroVan.Common
                 return false;
             }
             // maxTime is in milliseconds, since a TimeSpan tick is 100 ns. For example, 5000
-            // becomes 50,000,000 ticks, which is 5 s.
-            EventServerService.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(maxTime * 10000));
+            // becomes 50,000,000 ticks, which is 5 s. Not running by then returns false.
+            try
+            {
+                EventServerService.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(maxTime * 10000));
+            }
+            catch (System.ServiceProcess.TimeoutException)
+            {
+                return false;
+            }
             return EventServerService.Status != ServiceControllerStatus.Running ? false : true;
         }
     }

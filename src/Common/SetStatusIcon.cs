@@ -651,6 +651,7 @@ namespace CalroVan.Common
                 Logger.Log(Logger.LogMsgType.Info, "Set Scenario Icon Busy (" + (new StackFrame(1)).GetMethod().Name + " - " + Enum.GetName(typeof(EnvironmentType), EnvironmentManager.Instance.EnvironmentType) + ")");
                 return false;
             }
+            IsScenarioBusy = true;
 
             // No match in ElencoScenari returns false and leaves the icon unchanged.
             var Scenario = Sistema.ElencoScenari.Find(X => X.ItemID.Equals(scenarioItem.FQID.ObjectId));

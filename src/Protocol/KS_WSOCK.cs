@@ -313,6 +313,9 @@ namespace CalroVan.Protocol
                     // runs against disposed objects.
                     PeriodicTimer?.Stop();
                     PeriodicTimer?.Dispose();
+
+                    // A realtime session still running is ended with its handler.
+                    StopRealtime();
                     
                     myClient?.Dispose();
                     CTS?.Dispose();
@@ -2092,15 +2095,19 @@ namespace CalroVan.Protocol
 
             try
             {
-                // ReceiveLoop reads one complete message and returns, so awaiting it means the
-                // reply to this send has already been parsed or dropped. Only WebSocketException
-                // is caught here; other exceptions rethrown by the loop reach the caller.
-                await Task.Factory.StartNew(ReceiveLoop, CTS.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                // ReceiveLoop reads one complete message and returns, so once it has ended the
+                // reply to this send has been parsed or dropped. Unwrap gives its own task, not
+                // the task that only started it.
+                Task receive = Task.Factory.StartNew(ReceiveLoop, CTS.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
                 // Bounds the wait for a parsed reply at 5 seconds. ReceivedMessageParameters stays
-                // empty when nothing valid arrived.
-                WaitForAnswer();
+                // empty when nothing valid arrived. A receive still pending then is cancelled, so
+                // it cannot take the reply to the next request; its error, like any receive
+                // error, is logged here.
+                if (!WaitForAnswer() && !receive.IsCompleted)
+                    CTS.Cancel();
+                await receive;
             }
-            catch (WebSocketException Ex)
+            catch (Exception Ex)
             {
                 Logger.Log(Logger.LogMsgType.Error, $"Message Receiving Error: {Ex.Message}");
                 return;
@@ -2456,10 +2463,18 @@ namespace CalroVan.Protocol
 
                     // The whole system is serialized into the panel item's SystemData property and
                     // saved whenever a handler flagged a change worth keeping.
+                    // A failed save is logged; the loop goes on with the next change.
                     if (NeedUpdate)
                     {
-                        CurrentItemCentrale.Properties["SystemData"] = CurrentSystem.ToXML();
-                        SecurityPanelItemManager.Instance.SaveItem(CurrentItemCentrale);
+                        try
+                        {
+                            CurrentItemCentrale.Properties["SystemData"] = CurrentSystem.ToXML();
+                            SecurityPanelItemManager.Instance.SaveItem(CurrentItemCentrale);
+                        }
+                        catch (Exception Ex)
+                        {
+                            Logger.Log(Logger.LogMsgType.Error, $"Error Saving Changes: {Ex.Message}");
+                        }
                     }
                 }
                 else

@@ -606,8 +606,9 @@ namespace CalroVan.Protocol
                 Dictionary<string, object> ret = new Dictionary<string, object>();
                 foreach (KeyValuePair<string, object> item in payload)
                 {
-                    // A JSON null value in the payload makes GetType throw here, and the catch
-                    // below then returns null for the whole payload.
+                    // A JSON null value is kept as null.
+                    if (item.Value == null)
+                        continue;
                     if (item.Value.GetType().Equals(typeof(JObject)))
                     {
                         ret.Add(item.Key, GetMessagePayload(((JToken)item.Value).ToObject<Dictionary<string, object>>()));

@@ -174,7 +174,14 @@ namespace CalroVan.Protocol
             try
             {
                 await SendMessageAsync(myMessenger.RealtimeEventsStartMessage(LoginID));
-                WaitForAnswer();
+                // A start the panel refuses or leaves unanswered ends here, so the session is not
+                // taken as running.
+                if (!WaitForAnswer() || !((Dictionary<string, object>)ReceivedMessageParameters[PAYLOAD_NODE])[RESULT_NODE].Equals("OK"))
+                {
+                    Logger.Log(Logger.LogMsgType.Info, "Realtime Session Refused");
+                    myMessenger.Dispose();
+                    return false;
+                }
 
                 // Cancelling the old token ends any receive still pending from SendMessageAsync,
                 // so that receive cannot take frames meant for the loop. A cancelled receive can
@@ -221,7 +228,8 @@ namespace CalroVan.Protocol
             // Cleared first so the receive loop ends and the timer stops restarting the session.
             IsRealtimeMode = false;
 
-            if (realtimeClient.State != WebSocketState.Open)
+            // No connection yet, e.g. the panel was offline at start, leaves nothing to stop.
+            if (realtimeClient?.State != WebSocketState.Open)
                 return;
 
             try

@@ -219,6 +219,12 @@ namespace CalroVan.Tests
             var zone = ZoneItemManager.Instance.GetItem(children[0].FQID);
             Assert.Equal(trigger.FQID.ObjectId, Item.Deserialize(zone.Properties["IpZoneTrigger"]).FQID.ObjectId);
             Assert.Equal("Door opened", new IpZoneTrigger(zone).SelectedTrigger.Name);
+
+            trigger.Name = "Door opened at night";                          // the event renamed in the host
+            Configuration.Instance.SaveItemConfiguration(Guid.Empty, trigger);
+            Panels.FillUserControl(Panels.GetItem(panel.FQID));
+            Ui.Press(page.panelTriggers.Controls.Cast<Control>().Single(), "pBoxDeleteTrigger_Click");
+            Assert.Equal("", ZoneItemManager.Instance.GetItem(children[0].FQID).Properties["IpZoneTrigger"]);
         }
 
         [Fact]
@@ -280,6 +286,11 @@ namespace CalroVan.Tests
                 panel.Enabled = false;                                 // then the panel is disabled
                 Panels.SaveItem(panel);
             }
+            panel.Enabled = true;
+            panel.Properties["SystemData"] = "";                       // enabled, its data unreadable
+            Configuration.Instance.SaveItemConfiguration(KSDefinition.KSPluginId, panel);
+            for (int i = 0; i < managers.Length; i++)
+                Assert.NotNull(XDocument.Parse(managers[i].GetItemStatusDetails(managers[i].GetItem(items[i].FQID), "en-US")).Root);
             Assert.Equal(new[] { 3, 2, 2, 1 }, managers.Take(4).Select(m => m.GetKnownEventTypes(en).Count(t => t.GroupID == KSDefinition.EventGroupId)));
             Assert.All(managers.Take(4), m => Assert.Equal(Helper.resMgr.GetString("PluginEventGroup"), m.GetKnownEventGroups(en).Single().Name));
         }
@@ -303,6 +314,12 @@ namespace CalroVan.Tests
                 }
                 var reopened = Definition.ToolsOptionsDialogPlugins.Single().GenerateUserControl();
                 Assert.True(((RadioButton)reopened.Controls.Find("rb2Weeks", true)[0]).Checked);
+
+                ((RadioButton)reopened.Controls.Find("rb3Months", true)[0]).Checked = true;
+                string data = Path.GetDirectoryName(file);
+                Directory.Move(data, data + ".moved");                  // the data folder missing
+                try { Assert.False(Definition.ToolsOptionsDialogPlugins.Single().SaveChanges()); }
+                finally { Directory.Move(data + ".moved", data); }
             }
             finally { if (before == null) File.Delete(file); else File.WriteAllBytes(file, before); }
         }

@@ -80,7 +80,8 @@ namespace CalroVan.Tests
         [Fact]
         public void E2_ZoneAlarmFromThePanelIsRecordedPostedAndShown()
         {
-            using (var server = new EventServer())
+            string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "KS_Data");
+            using (var server = new EventServer(setup: _ => Directory.Delete(data, true)))   // an event server on a machine with no data folder yet
             {
                 server.Panel.Type("STATUS_ZONES {\"ID\":\"6\",\"STA\":\"A\"}");
                 Assert.True(HostPrinted("'Camera line crossing'"));
@@ -94,6 +95,10 @@ namespace CalroVan.Tests
         {
             using (var server = new EventServer())
             {
+                EnvironmentManager.Instance.PostMessage(new Message(MessageId.Server.NewEventIndication, new VideoOS.Platform.Data.BaseEvent
+                {
+                    EventHeader = new VideoOS.Platform.Data.EventHeader { Name = "House", Type = KSDefinition.CommandPartitionArm, Timestamp = DateTime.Now }
+                }));                                                                       // an event without a source is dropped, and later commands still run
                 server.Command(KSDefinition.CommandPartitionArm, server.Child("House"));
                 Assert.True(server.Panel.WaitFor(l => l.Contains("CMD_ARM_PARTITION") && l.Contains("OK")));
                 Assert.True(HostPrinted("[audit]"));

@@ -31,12 +31,13 @@ namespace CalroVan.Tests
         public void RepliesAreParsedIntoDictionariesArraysAndText()
         {
             var reply = new KsMessageManager(Guid.NewGuid()).GetMessageParameters(
-                "{\"CMD\":\"READ_RES\",\"PAYLOAD\":{\"RESULT\":\"OK\",\"INFO\":{\"FW\":\"1.0\"},\"PRG_ZONES\":[{\"ID\":\"1\"},{\"ID\":\"2\"}],\"TYPES\":[\"A\",\"B\"],\"NONE\":[]}}");
+                "{\"CMD\":\"READ_RES\",\"PAYLOAD\":{\"RESULT\":\"OK\",\"INFO\":{\"FW\":\"1.0\"},\"PRG_ZONES\":[{\"ID\":\"1\"},{\"ID\":\"2\"}],\"TYPES\":[\"A\",\"B\"],\"NONE\":[],\"NULL\":null}}");
             var payload = (Dictionary<string, object>)reply["PAYLOAD"];
             Assert.Equal("1.0", ((Dictionary<string, object>)payload["INFO"])["FW"]);
             Assert.Equal(new[] { "1", "2" }, ((Dictionary<string, object>[])payload["PRG_ZONES"]).Select(z => z["ID"]));
             Assert.Equal("[A, B]", payload["TYPES"]);
             Assert.Equal("", payload["NONE"]);
+            Assert.Null(payload["NULL"]);
             Assert.Null(new KsMessageManager(Guid.NewGuid()).GetMessageParameters("{\"CMD\":\"X\",\"PAYLOAD\":\"NOTHING\"}"));
         }
 
@@ -89,6 +90,19 @@ namespace CalroVan.Tests
             {
                 HostFixture.Start(EnvironmentType.Administration);
                 var item = PanelSetup.AddPanel("Checked panel");
+                var manager = SecurityPanelItemManager.Instance;
+                var page = (SecurityPanelUserControl)manager.GenerateDetailUserControl();
+                manager.FillUserControl(item);
+                (page.txtIpAddress.Text, page.txtUserPIN.Text, page.txtInstallerPIN.Text) = ("127.0.0.1", "123456", "999999");
+                page.rbtNO.Checked = true;
+                using (HostFixture.AnswerDialogs(DialogResult.OK))
+                {
+                    manager.ValidateAndSaveUserControl();
+                    page.txtIpPort.Text = panel.Port.ToString();              // the port typed after the Save
+                    Ui.Press(page, "btnCheckConnection_Click");
+                }
+                Assert.Equal("lares 4.0 40IP", page.CurrentSystem.Centrale.Config.Model);
+                manager.ReleaseUserControl();
                 PanelSetup.SaveSettings(item, "127.0.0.1", panel.Port);
                 var system = SecurityPanelItemManager.Instance.GetItems().Single().Properties["SystemData"].FromXML<SecuritySystem>();
                 Assert.Equal("lares 4.0 40IP", system.Centrale.Config.Model);
@@ -128,6 +142,13 @@ namespace CalroVan.Tests
                 SecurityPanelItemManager.Instance.FillUserControl(item);
                 Assert.Equal(3, Ui.Get<DataGridView>(detail, "GridViewPeripherals").Rows.Count);
                 SecurityPanelItemManager.Instance.ReleaseUserControl();
+
+                panel.Type("PRG_ZONES {\"ID\":\"2\",\"DES\":\"Kitchen door\"}");
+                Assert.True(panel.WaitFor(l => l.Contains("typed PRG_ZONES")));
+                using (HostFixture.AnswerDialogs(DialogResult.OK))
+                using (var download = new DownloadConfig(item))
+                    Ui.Press(download, "btnAbort_Click");                 // downloaded, then aborted
+                Assert.DoesNotContain("Kitchen door", item.Properties["SystemData"]);
             }
         }
     }
