@@ -1067,8 +1067,8 @@ namespace CalroVan.Background
 			{ return; }
 
 			// A command with no managed protocol returns here without writing any report record.
-			KS_WSOCK Instance = GetProtocolInstance(SecurityPanelItem);
-			if (Instance == null)
+			KS_WSOCK wsock = GetProtocolInstance(SecurityPanelItem);
+			if (wsock == null)
 			{ return; }
 
 			string commandType = EventMessage.EventHeader.Type;
@@ -1118,7 +1118,7 @@ namespace CalroVan.Background
 
 				// Task.Run(...).Wait() blocks this thread until the panel answers, and the reply
 				// replaces answer.
-				Task.Run(async () => { return answer = await Instance.ClearAlarms(Instance.LoginID); }).Wait();
+				Task.Run(async () => { return answer = await wsock.ClearAlarms(wsock.LoginID); }).Wait();
 				rectype = RecordType.Reset;
 			}
 
@@ -1127,7 +1127,7 @@ namespace CalroVan.Background
 				record.EventStatus = "cmdSecurityPanelResetFault";
 				AuditLogManager.ResetFaults(SecurityPanelItem);
 
-				Task.Run(async () => { return answer = await Instance.ClearFaults(Instance.LoginID); }).Wait();
+				Task.Run(async () => { return answer = await wsock.ClearFaults(wsock.LoginID); }).Wait();
 				rectype = RecordType.Reset;
 			}
 
@@ -1136,7 +1136,7 @@ namespace CalroVan.Background
 				record.EventStatus = "cmdSecurityPanelResetComms";
 				AuditLogManager.ResetComms(SecurityPanelItem);
 
-				Task.Run(async () => { return answer = await Instance.ClearCommunications(Instance.LoginID); }).Wait();
+				Task.Run(async () => { return answer = await wsock.ClearCommunications(wsock.LoginID); }).Wait();
 				rectype = RecordType.Reset;
 			}
 
@@ -1144,9 +1144,9 @@ namespace CalroVan.Background
 			{
 				// The sequence is command, a 100 ms pause, then a status read. Neither reply is
 				// kept, and answer is cleared below, so freeze commands write no response record.
-				Task.Run(async () => { return await Instance.FreezeCommand("FREEZE_TOTAL"); }).Wait();
+				Task.Run(async () => { return await wsock.FreezeCommand("FREEZE_TOTAL"); }).Wait();
 				Thread.Sleep(100);
-				Task.Run(async () => { return await Instance.FreezeStatus(); }).Wait();
+				Task.Run(async () => { return await wsock.FreezeStatus(); }).Wait();
 				answer.Clear();
 
 				record.EventStatus = "cmdSecurityPanelTotalBlock";
@@ -1156,9 +1156,9 @@ namespace CalroVan.Background
 
 			if (commandType.Equals("COMMAND_SECURITYPANEL_ALARM_BLOCK"))
 			{
-				Task.Run(async () => { return await Instance.FreezeCommand("FREEZE_ALARM"); }).Wait();
+				Task.Run(async () => { return await wsock.FreezeCommand("FREEZE_ALARM"); }).Wait();
 				Thread.Sleep(100);
-				Task.Run(async () => { return await Instance.FreezeStatus(); }).Wait();
+				Task.Run(async () => { return await wsock.FreezeStatus(); }).Wait();
 				answer.Clear();
 
 				record.EventStatus = "cmdSecurityPanelAlarmBlock";
@@ -1168,9 +1168,9 @@ namespace CalroVan.Background
 
 			if (commandType.Equals("COMMAND_SECURITYPANEL_UNBLOCK"))
 			{
-				Task.Run(async () => { return await Instance.FreezeCommand("FREEZE_OFF"); }).Wait();
+				Task.Run(async () => { return await wsock.FreezeCommand("FREEZE_OFF"); }).Wait();
 				Thread.Sleep(100);
-				Task.Run(async () => { return await Instance.FreezeStatus(); }).Wait();
+				Task.Run(async () => { return await wsock.FreezeStatus(); }).Wait();
 				answer.Clear();
 
 				record.EventStatus = "cmdSecurityPanelUnblock";
@@ -1259,8 +1259,8 @@ namespace CalroVan.Background
 			if (zona == null)
 			{ return; }
 
-			KS_WSOCK Instance = GetProtocolInstance(ZoneItem);
-			if (Instance == null)
+			KS_WSOCK wsock = GetProtocolInstance(ZoneItem);
+			if (wsock == null)
 			{ return; }
 
 			string commandType = EventMessage.EventHeader.Type;
@@ -1281,14 +1281,14 @@ namespace CalroVan.Background
 			{
 				// COMMAND_ZONE_INCLUDE sends "OFF" and COMMAND_ZONE_EXCLUDE sends "ON". Keep this
 				// pairing if either side changes.
-				Task.Run(async () => { return answer = await Instance.CommandZone(zona.Config.KS_ID, "OFF"); }).Wait();
+				Task.Run(async () => { return answer = await wsock.CommandZone(zona.Config.KS_ID, "OFF"); }).Wait();
 				record.EventStatus = "cmdZoneInclude";
 				AuditLogManager.ZoneInclude(ZoneItem);
 			}
 
 			if (commandType.Equals("COMMAND_ZONE_EXCLUDE"))
 			{
-				Task.Run(async () => { return answer = await Instance.CommandZone(zona.Config.KS_ID, "ON"); }).Wait();
+				Task.Run(async () => { return answer = await wsock.CommandZone(zona.Config.KS_ID, "ON"); }).Wait();
 				record.EventStatus = "cmdZoneExclude";
 				AuditLogManager.ZoneExclude(ZoneItem);
 			}
@@ -1366,8 +1366,8 @@ namespace CalroVan.Background
 			if (partizione == null)
 			{ return; }
 
-			KS_WSOCK Instance = GetProtocolInstance(PartitionItem);
-			if (Instance == null)
+			KS_WSOCK wsock = GetProtocolInstance(PartitionItem);
+			if (wsock == null)
 			{ return; }
 
 			string commandType = EventMessage.EventHeader.Type;
@@ -1388,7 +1388,7 @@ namespace CalroVan.Background
 			{
 				Task.Run(async () => {
 					// "I" arms and "D" disarms the partition identified by KS_ID.
-					return answer = await Instance.CommandPartition(partizione.Config.KS_ID, "I");
+					return answer = await wsock.CommandPartition(partizione.Config.KS_ID, "I");
 				}).Wait();
 				record.EventStatus = "cmdPartitionArm";
 				AuditLogManager.PartitionArm(PartitionItem);
@@ -1396,7 +1396,7 @@ namespace CalroVan.Background
 
 			if (commandType.Equals("COMMAND_PARTITION_DISARM"))
 			{
-				Task.Run(async () => { return answer = await Instance.CommandPartition(partizione.Config.KS_ID, "D"); }).Wait();
+				Task.Run(async () => { return answer = await wsock.CommandPartition(partizione.Config.KS_ID, "D"); }).Wait();
 				record.EventStatus = "cmdPartitionDisarm";
 				AuditLogManager.PartitionDisarm(PartitionItem);
 			}
@@ -1473,8 +1473,8 @@ namespace CalroVan.Background
 			if (uscita == null)
 			{ return; }
 
-			KS_WSOCK Instance = GetProtocolInstance(OutItem);
-			if (Instance == null)
+			KS_WSOCK wsock = GetProtocolInstance(OutItem);
+			if (wsock == null)
 			{ return; }
 
 			string commandType = EventMessage.EventHeader.Type;
@@ -1495,7 +1495,7 @@ namespace CalroVan.Background
 			{
 				Task.Run(async () => {
 					// "ON", "OFF" and "TGL" select set, reset and toggle.
-					return answer = await Instance.CommandOutput(uscita.Config.KS_ID, "ON");
+					return answer = await wsock.CommandOutput(uscita.Config.KS_ID, "ON");
 				}
 				).Wait();
 				record.EventStatus = "cmdOutSet";
@@ -1504,14 +1504,14 @@ namespace CalroVan.Background
 
 			if (commandType.Equals("COMMAND_OUT_RESET"))
 			{
-				Task.Run(async () => { return answer = await Instance.CommandOutput(uscita.Config.KS_ID, "OFF"); }).Wait();
+				Task.Run(async () => { return answer = await wsock.CommandOutput(uscita.Config.KS_ID, "OFF"); }).Wait();
 				record.EventStatus = "cmdOutReset";
 				AuditLogManager.OutReset(OutItem);
 			}
 
 			if (commandType.Equals("COMMAND_OUT_TOGGLE"))
 			{
-				Task.Run(async () => { return answer = await Instance.CommandOutput(uscita.Config.KS_ID, "TGL"); }).Wait();
+				Task.Run(async () => { return answer = await wsock.CommandOutput(uscita.Config.KS_ID, "TGL"); }).Wait();
 				record.EventStatus = "cmdOutToggle";
 				AuditLogManager.OutToggle(OutItem);
 			}
@@ -1597,8 +1597,8 @@ namespace CalroVan.Background
 			if (scenario == null)
 			{ return; }
 
-			KS_WSOCK Instance = GetProtocolInstance(itemScenario);
-			if (Instance == null)
+			KS_WSOCK wsock = GetProtocolInstance(itemScenario);
+			if (wsock == null)
 			{ return; }
 
 			Logger.Log(Logger.LogMsgType.Info, $"Scenario Command Execute: {commandType} - Item: \"{itemScenario.Name}\"");
@@ -1616,7 +1616,7 @@ namespace CalroVan.Background
 
 
 			// Invio il Comando
-			Task.Run(async () => { return answer = await Instance.CommandScenario(scenario.Config.KS_ID); }).Wait();
+			Task.Run(async () => { return answer = await wsock.CommandScenario(scenario.Config.KS_ID); }).Wait();
 			AuditLogManager.ScenarioExecute(itemScenario);
 
 			// Serializza Evento - Struttura Report MC
