@@ -451,7 +451,7 @@ namespace CalroVan.Background
 						var wsock = (KS_WSOCK)sysElement.ProtocolInstance;
 						// Connected means the whole chain exists and the realtime socket is Open.
 						// A missing protocol, receiver or client counts as disconnected.
-						var kc = wsock != null
+						var connected = wsock != null
 							&& wsock.RealtimeReceiver != null
 							&& wsock.RealtimeReceiver.realtimeClient != null
 							&& wsock.RealtimeReceiver.realtimeClient.State.Equals(WebSocketState.Open);
@@ -459,7 +459,7 @@ namespace CalroVan.Background
 						// IsConnected is flipped, then the new value is written into the panel XML
 						// and reported. Start is !IsConnected, so a report with Start true marks
 						// the beginning of a disconnection.
-						if (sysElement.IsConnected != kc)
+						if (sysElement.IsConnected != connected)
 						{
 							// On Line State Changed
 							sysElement.IsConnected = !sysElement.IsConnected;
@@ -545,9 +545,9 @@ namespace CalroVan.Background
 
 						// The receiver and the socket are disposed separately, each failure
 						// ignored, so a failed dispose does not keep the panel in the list.
-						foreach (GlobalSystemElement obj in toBeRemoved)
+						foreach (GlobalSystemElement element in toBeRemoved)
 						{
-							KS_WSOCK wsock = (KS_WSOCK)obj.ProtocolInstance;
+							KS_WSOCK wsock = (KS_WSOCK)element.ProtocolInstance;
 							if (wsock != null)
 							{
 								Realtime RT = wsock.RealtimeReceiver;
@@ -572,8 +572,8 @@ namespace CalroVan.Background
 								}
 							}
 
-							Logger.Log(Logger.LogMsgType.Info, $"Disabling Management of \"{obj.System.Centrale.Description}\"");
-							ManagedSystems.Remove(obj);
+							Logger.Log(Logger.LogMsgType.Info, $"Disabling Management of \"{element.System.Centrale.Description}\"");
+							ManagedSystems.Remove(element);
 						}
 						// ==============================================================================================
 					}
@@ -2074,15 +2074,15 @@ namespace CalroVan.Background
 			// MC Richiede Refresh Label in altra lingua
 			if (eventType.Equals("REFRESH_CONFIGURATIONS_REQUEST"))
 			{
-				string msg = EventMessage.EventHeader.CustomTag;
+				string language = EventMessage.EventHeader.CustomTag;
 				// Only "it" is kept; every other tag falls back to "en", so the resource base name
 				// is Lang_it or Lang_en.
-				if (!msg.Equals("it")) { msg = "en"; }
+				if (!language.Equals("it")) { language = "en"; }
 
 				// The old manager is released before it is replaced, and ReportManager receives
 				// the new one so report texts follow the language.
 				resMgr.ReleaseAllResources();
-				resMgr = new ResourceManager("CalroVan.Languages.Lang_" + msg, Assembly.GetExecutingAssembly());
+				resMgr = new ResourceManager("CalroVan.Languages.Lang_" + language, Assembly.GetExecutingAssembly());
 				if (ReportManager.Instance != null)
 				{
 					ReportManager.Instance.ResourceManager = resMgr;
@@ -2423,8 +2423,8 @@ namespace CalroVan.Background
 							// Send Trigger
 							bool isPortaIoT = zona.Config.PeripheralType.ToUpper().Equals("IP_DEVICE");
 							string httpTrigger;
-							string httptSuffix=string.Empty;
-							string httptTrigger = string.Empty;
+							string gatewaySuffix=string.Empty;
+							string httpsTrigger = string.Empty;
 
 							if (isPortaIoT)
 							{
@@ -2444,15 +2444,15 @@ namespace CalroVan.Background
 								}
 
 								httpTrigger = $"http://{PortaIoTIPAddr}:8080/ZONES/{zona.Config.KS_ID}/ALARM";
-								httptTrigger = $"https://{PortaIoTIPAddr}:8443/ZONES/{zona.Config.KS_ID}/ALARM";
-								httptSuffix = $" using {gateway.Config.Type} {gateway.Config.TAG}";
+								httpsTrigger = $"https://{PortaIoTIPAddr}:8443/ZONES/{zona.Config.KS_ID}/ALARM";
+								gatewaySuffix = $" using {gateway.Config.Type} {gateway.Config.TAG}";
 							}
 							else
 							{
 								httpTrigger = $"http://{element.System.Centrale.Config.IpAddress}:69/ZONES/{zona.Config.KS_ID}/ALARM";
 							}
 
-							Logger.Log(Logger.LogMsgType.Info, $"Sending IP Zone Trigger to \"{itemZona.Name}\"{httptSuffix}");
+							Logger.Log(Logger.LogMsgType.Info, $"Sending IP Zone Trigger to \"{itemZona.Name}\"{gatewaySuffix}");
 
 							// Invio Trigger
 							try
@@ -2475,12 +2475,12 @@ namespace CalroVan.Background
 							}
 
 							// The https request is sent even when the http one failed.
-							if (!httptTrigger.Equals(string.Empty))
+							if (!httpsTrigger.Equals(string.Empty))
 							{
 								try
 								{
-									Logger.Log(Logger.LogMsgType.Info, $"Sending Trigger to \"{httptTrigger}\"");
-									HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(httptTrigger);
+									Logger.Log(Logger.LogMsgType.Info, $"Sending Trigger to \"{httpsTrigger}\"");
+									HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(httpsTrigger);
 									var response = (HttpWebResponse)webRequest.GetResponse();
 									if (response != null)
 									{
@@ -2490,7 +2490,7 @@ namespace CalroVan.Background
 								}
 								catch (Exception err)
 								{
-									Logger.Log(Logger.LogMsgType.Error, $"Error Sending Trigger to \"{httptTrigger}\" - {err.Message}");
+									Logger.Log(Logger.LogMsgType.Error, $"Error Sending Trigger to \"{httpsTrigger}\" - {err.Message}");
 								}
 							}
 						}
@@ -2511,8 +2511,8 @@ namespace CalroVan.Background
 			bool isPortaIoT = zonaDati.Config.PeripheralType.ToUpper().Equals("IP_DEVICE");
 			// Same routing as SendIpZoneTrigger, with RESTORE in place of ALARM.
 			string httpRestore;
-			string httptRestore = string.Empty;
-			string httptSuffix = string.Empty;
+			string httpsRestore = string.Empty;
+			string gatewaySuffix = string.Empty;
 
 			if (isPortaIoT)
 			{
@@ -2532,15 +2532,15 @@ namespace CalroVan.Background
 				}
 
 				httpRestore = $"http://{PortaIoTIPAddr}:8080/ZONES/{zonaDati.Config.KS_ID}/RESTORE";
-				httptRestore = $"https://{PortaIoTIPAddr}:8443/ZONES/{zonaDati.Config.KS_ID}/RESTORE";
-				httptSuffix = $" using {gateway.Config.Type} {gateway.Config.TAG}";
+				httpsRestore = $"https://{PortaIoTIPAddr}:8443/ZONES/{zonaDati.Config.KS_ID}/RESTORE";
+				gatewaySuffix = $" using {gateway.Config.Type} {gateway.Config.TAG}";
 			}
 			else
 			{
 				httpRestore = $"http://{sistema.Centrale.Config.IpAddress}:69/ZONES/{zonaDati.Config.KS_ID}/RESTORE";
 			}
 
-			Logger.Log(Logger.LogMsgType.Info, $"Sending IP Zone Restore to \"{zonaItem.Name}\"{httptSuffix}");
+			Logger.Log(Logger.LogMsgType.Info, $"Sending IP Zone Restore to \"{zonaItem.Name}\"{gatewaySuffix}");
 
 			// Invio Trigger
 			try
@@ -2559,12 +2559,12 @@ namespace CalroVan.Background
 				Logger.Log(Logger.LogMsgType.Error, $"Error Sending Restore to \"{httpRestore}\" - {err.Message}");
 			}
 
-			if (!httptRestore.Equals(string.Empty))
+			if (!httpsRestore.Equals(string.Empty))
 			{
 				try
 				{
-					Logger.Log(Logger.LogMsgType.Info, $"Sending Restore to \"{httptRestore}\"");
-					HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(httptRestore);
+					Logger.Log(Logger.LogMsgType.Info, $"Sending Restore to \"{httpsRestore}\"");
+					HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(httpsRestore);
 					var response = (HttpWebResponse)webRequest.GetResponse();
 					if (response != null)
 					{
@@ -2574,7 +2574,7 @@ namespace CalroVan.Background
 				}
 				catch (Exception err)
 				{
-					Logger.Log(Logger.LogMsgType.Error, $"Error Sending Restore to \"{httptRestore}\" - {err.Message}");
+					Logger.Log(Logger.LogMsgType.Error, $"Error Sending Restore to \"{httpsRestore}\" - {err.Message}");
 				}
 			}
 		}
@@ -2791,13 +2791,13 @@ namespace CalroVan.Background
 			var _newTriggerList = new Dictionary<Item, Guid>();
 			// Entries of other panels are copied over. This panel's entries are dropped and
 			// re-read from its IP zones below, so a panel with no IP zones ends up with none.
-			foreach (KeyValuePair<Item, Guid> item2 in IpZoneTriggers)
+			foreach (KeyValuePair<Item, Guid> entry in IpZoneTriggers)
 			{
-				if (!item2.Value.Equals(sysElement.SystemID))
+				if (!entry.Value.Equals(sysElement.SystemID))
 				{
 					try
 					{
-						_newTriggerList.Add(item2.Key, item2.Value);
+						_newTriggerList.Add(entry.Key, entry.Value);
 					}
 					catch (Exception)
 					{
