@@ -2371,7 +2371,7 @@ namespace CalroVan.Background
 				{
 					if (wsock != null)
 					{
-						((IDisposable)wsock).Dispose();
+						wsock.Dispose();
 					}
 				}
 			}
@@ -2745,7 +2745,7 @@ namespace CalroVan.Background
 			sysElement.ProtocolInstance = wsock;
 			// mySystem still refers to the object passed to the constructor. That object gets the
 			// IsOnline update and is the one serialized at the end.
-			sysElement.System = (SecuritySystem)wsock.CurrentSystem;
+			sysElement.System = wsock.CurrentSystem;
 			sysElement.LastConfigDate = item.Properties["LastUpdate"];
 
 			// Update Online Status
