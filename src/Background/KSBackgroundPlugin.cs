@@ -1194,7 +1194,7 @@ namespace CalroVan.Background
 				record.ElementType,
 				record.ElementName,
 				record.EventType,
-				record.EventStatus + (char)1
+				record.EventStatus + (char)RecordType.Normal
 			);
 
 			ReportManager.Instance.WriteEventRecord(newRecord);
