@@ -216,10 +216,10 @@ namespace CalroVan.Background
             // Files match "*ks_events.dat" and are named "yyyyMMdd - KS_Events.dat", so the first
             // eight characters hold the date. A non-numeric part parses to 0, the DateTime
             // constructor throws, and the file is kept and read.
-            var fileName = Path.GetFileName(file).Substring(0, 8);
-            System.Int32.TryParse(fileName.Substring(0, 4), out int year);
-            System.Int32.TryParse(fileName.Substring(4, 2), out int mese);
-            System.Int32.TryParse(fileName.Substring(6, 2), out int giornata);
+            var datePart = Path.GetFileName(file).Substring(0, 8);
+            System.Int32.TryParse(datePart.Substring(0, 4), out int year);
+            System.Int32.TryParse(datePart.Substring(4, 2), out int mese);
+            System.Int32.TryParse(datePart.Substring(6, 2), out int giornata);
 
             System.DateTime dateFile = System.DateTime.MaxValue;
             try
@@ -387,16 +387,16 @@ namespace CalroVan.Background
                 // The last character of field 6 is the record type the writer appends as
                 // (char)RecordType. A code from 1 to 10 is stripped off. Any other last character
                 // stays part of the status, and the record is treated as Normal.
-                int eventStatus = (int)parti[6].Last();
+                int recordType = (int)parti[6].Last();
                 string statusStatic = parti[6];
-                if (eventStatus > 0 && eventStatus <= 10)
+                if (recordType > 0 && recordType <= 10)
                 {
                     statusStatic = parti[6].Substring(0, parti[6].Length - 1);
                 }
                 else
-                    eventStatus = (int)KSBackgroundPlugin.RecordType.Normal;
+                    recordType = (int)KSBackgroundPlugin.RecordType.Normal;
 
-                switch (eventStatus)
+                switch (recordType)
                 {
                     case (int)KSBackgroundPlugin.RecordType.Connection:
                         Event.EventStatus = string.Format(Helper.resMgr.GetString("eventStatusConnection"), statusStatic);
