@@ -198,7 +198,7 @@ namespace CalroVan.Background
             Guid messageId = Guid.Empty;
             string messageTranslated = string.Empty;
 
-            VideoOS.Platform.Item parItem = null;
+            VideoOS.Platform.Item senderItem = null;
             Guid itemKind = Guid.Empty;
             if (sender != null)
             {
@@ -206,8 +206,8 @@ namespace CalroVan.Background
                 {
                     // A sender that is not an Item drops the change, with nothing recorded or
                     // logged.
-                    parItem = (VideoOS.Platform.Item)sender;
-                    itemKind = parItem.FQID.Kind;
+                    senderItem = (VideoOS.Platform.Item)sender;
+                    itemKind = senderItem.FQID.Kind;
                 }
                 catch (System.Exception)
                 {
@@ -222,14 +222,14 @@ namespace CalroVan.Background
 
             VideoOS.Platform.Item itemPanel = null;
             // With no sender, itemKind stays Guid.Empty, so no kind-specific branch below sets a
-            // messageId. parItem also stays null, so the zone, partition and output cases require
+            // messageId. senderItem also stays null, so the zone, partition and output cases require
             // a sender.
             if (sender != null)
             {
                 if (itemKind.Equals(KSDefinition.SecurityPanelKind))
-                    itemPanel = parItem;
+                    itemPanel = senderItem;
                 else
-                    itemPanel = parItem.GetParent();
+                    itemPanel = senderItem.GetParent();
             }
             else
             {
@@ -261,18 +261,18 @@ namespace CalroVan.Background
                     break;
                 case EventsOrigin.Zone:
                     recordEvent.ElementType = "DefaultZoneName";
-                    recordEvent.ElementName = parItem.Name;
-                    item = parItem;
+                    recordEvent.ElementName = senderItem.Name;
+                    item = senderItem;
                     break;
                 case EventsOrigin.Partition:
                     recordEvent.ElementType = "DefaultPartitionName";
-                    recordEvent.ElementName = parItem.Name;
-                    item = parItem;
+                    recordEvent.ElementName = senderItem.Name;
+                    item = senderItem;
                     break;
                 case EventsOrigin.Output:
                     recordEvent.ElementType = "DefaultOutName";
-                    recordEvent.ElementName = parItem.Name;
-                    item = parItem;
+                    recordEvent.ElementName = senderItem.Name;
+                    item = senderItem;
                     break;
                 case EventsOrigin.Peripheral:
                     // For peripherals, ksItemID carries serialized XML, not an ID. item stays an
