@@ -2607,7 +2607,7 @@ namespace CalroVan.Protocol
             try
             {
                 // Lettura di tutti gli item correlati alla centrale e popolamento dati Status
-                var CZ = CurrentSystem.ElencoZone;
+                var zones = CurrentSystem.ElencoZone;
                 var items = ZoneItemManager.Instance.GetItems(CurrentItemCentrale);
 
                 // When the panel item has no RealTimeProcessing property this defaults to true.
@@ -2618,7 +2618,7 @@ namespace CalroVan.Protocol
 
                 foreach (var element in (Dictionary<string, object>[])change)
                 {
-                    var zone = CZ.Find(X => X.Config.KS_ID.Equals(element["ID"]));
+                    var zone = zones.Find(X => X.Config.KS_ID.Equals(element["ID"]));
 
                     if (zone != null)
                     {
@@ -2628,7 +2628,7 @@ namespace CalroVan.Protocol
                         // stored status is not updated.
                         if (item != null)
                         {
-                            var num = (string)element["ID"];
+                            var id = (string)element["ID"];
                             // "A" is read from every element. An element without it throws, and
                             // the rest of this batch is skipped.
                             var alarmMode = (string)element["A"];
@@ -2640,7 +2640,7 @@ namespace CalroVan.Protocol
 
                                 if (!zone.Status.Bypass.Equals(prevBypass))
                                 {
-                                    var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Zone, ID = num, Timestamp = timestamp, Event = Events.Disarming };
+                                    var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Zone, ID = id, Timestamp = timestamp, Event = Events.Disarming };
                                     // Returning to "NO" ends the bypass event, reported as
                                     // Disarming. Outside realtime processing the zone is also
                                     // reset to "R" and its icon refreshed.
@@ -2675,7 +2675,7 @@ namespace CalroVan.Protocol
                                 var curStatus = (string)element["STA"];
                                 if (!curStatus.Equals(prevStatus))
                                 {
-                                    var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Zone, ID = num, Timestamp = timestamp };
+                                    var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Zone, ID = id, Timestamp = timestamp };
                                     // Returning to "R" always reports the end as an Alarm event,
                                     // even when the zone was in "FM", "T" or "E".
                                     if (curStatus.Equals("R"))  // Simple Restore
@@ -2765,7 +2765,7 @@ namespace CalroVan.Protocol
             try
             {
                 // Lettura di tutti gli item correlati alla centrale e popolamento dati Status
-                var CP = CurrentSystem.ElencoPartizioni;
+                var partitions = CurrentSystem.ElencoPartizioni;
                 var items = PartitionItemManager.Instance.GetItems(CurrentItemCentrale);
 
                 foreach (var element in (Dictionary<string, object>[])change)
@@ -2780,7 +2780,7 @@ namespace CalroVan.Protocol
                             continue;
                         }
 
-                        var partition = CP.Find(X => X.Config.KS_ID.Equals(element["ID"]));
+                        var partition = partitions.Find(X => X.Config.KS_ID.Equals(element["ID"]));
 
                         if (partition != null)
                         {
@@ -2788,7 +2788,7 @@ namespace CalroVan.Protocol
 
                             if (item != null)
                             {
-                                var num = (string)element["ID"];
+                                var id = (string)element["ID"];
 
                                 if (((string)element["ARM"]).Equals("D"))   // Partition DisArmed
                                 {
@@ -2803,7 +2803,7 @@ namespace CalroVan.Protocol
                                         partition.Status.TamperingState = (string)element["TST"];
                                         partition.Status.AlarmState = (string)element["AST"];
 
-                                        var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Partition, ID = num, Event = Events.Disarming, Timestamp = timestamp };
+                                        var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Partition, ID = id, Event = Events.Disarming, Timestamp = timestamp };
                                         args.Start = true;
                                         CommsManager.Instance?.StatusChangedEvent(item, args);
                                         ReportManager.Instance?.StatusChangedEvent(item, args);
@@ -2816,7 +2816,7 @@ namespace CalroVan.Protocol
                                         partition.Status.TamperingState = (string)element["TST"];
                                         partition.Status.AlarmState = (string)element["AST"];
 
-                                        var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Partition, ID = num, Event = Events.Tampering, Timestamp = timestamp };
+                                        var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Partition, ID = id, Event = Events.Tampering, Timestamp = timestamp };
                                         // A TST other than "OK" starts the tamper event, and "OK"
                                         // ends it.
                                         args.Start = !((string)element["TST"]).Equals("OK");
@@ -2839,7 +2839,7 @@ namespace CalroVan.Protocol
                                     {
                                         // While armed, a change of AST raises Alarm, which starts
                                         // on "AL" and ends on any other value.
-                                        var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Partition, ID = num, Event = Events.Alarm, Timestamp = timestamp };
+                                        var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Partition, ID = id, Event = Events.Alarm, Timestamp = timestamp };
                                         args.Start = cur.Equals("AL");
                                         CommsManager.Instance?.StatusChangedEvent(item, args);
                                         ReportManager.Instance?.StatusChangedEvent(item, args);
@@ -2850,7 +2850,7 @@ namespace CalroVan.Protocol
                                         // An armed update with unchanged AST raises Disarming
                                         // every time, repeats included. It ends when ARM contains
                                         // "A" and starts otherwise.
-                                        var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Partition, ID = num, Event = Events.Disarming, Timestamp = timestamp };
+                                        var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Partition, ID = id, Event = Events.Disarming, Timestamp = timestamp };
                                         args.Start = !partition.Status.ArmingState.Contains("A");
                                         CommsManager.Instance?.StatusChangedEvent(item, args);
                                         ReportManager.Instance?.StatusChangedEvent(item, args);
@@ -2874,12 +2874,12 @@ namespace CalroVan.Protocol
             try
             {
                 // Lettura di tutti gli item correlati alla centrale e popolamento dati Status
-                var CO = CurrentSystem.ElencoUscite;
+                var outputs = CurrentSystem.ElencoUscite;
                 var items = OutItemManager.Instance.GetItems(CurrentItemCentrale);
 
                 foreach (var element in (Dictionary<string, object>[])change)
                 {
-                    var output = CO.Find(X => X.Config.KS_ID.Equals(element["ID"]));
+                    var output = outputs.Find(X => X.Config.KS_ID.Equals(element["ID"]));
 
                     if (output != null)
                     {
@@ -2888,7 +2888,7 @@ namespace CalroVan.Protocol
                         if (item != null)
                             if (element.ContainsKey("STA"))
                             {
-                                var num = (string)element["ID"];
+                                var id = (string)element["ID"];
                                 // "ON" and "OPEN" both count as active. The event fires only when
                                 // the output flips between active and inactive, so "ON" to "OPEN"
                                 // raises nothing.
@@ -2896,7 +2896,7 @@ namespace CalroVan.Protocol
                                 output.Status.OperativeStatus = (string)element["STA"];
                                 if (!(output.Status.OperativeStatus.Equals("ON") || output.Status.OperativeStatus.Equals("OPEN")).Equals(wasON))
                                 {
-                                    var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Output, ID = num, Event = Events.OUT, Timestamp = timestamp };
+                                    var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.Output, ID = id, Event = Events.OUT, Timestamp = timestamp };
                                     args.Start = output.Status.OperativeStatus.Equals("ON") || output.Status.OperativeStatus.Equals("OPEN");
                                     CommsManager.Instance?.StatusChangedEvent(item, args);
                                     ReportManager.Instance?.StatusChangedEvent(item, args);
@@ -2923,7 +2923,7 @@ namespace CalroVan.Protocol
                 {
                     if (chg.ContainsKey("INET"))
                     {
-                        var num = (string)chg["ID"];
+                        var id = (string)chg["ID"];
                         string prev = centrale.Status.NetLink;
                         string cur = (string)chg["INET"];
                         if (!prev.Equals(cur))
@@ -2931,7 +2931,7 @@ namespace CalroVan.Protocol
                             centrale.Status.NetLink = cur;
                             // Any change of INET raises ConnectionChange, always with Start true.
                             // The element must carry an ID.
-                            var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.SecurityPanel, ID = num, Event = Events.ConnectionChange, Start = true, Timestamp = timestamp };
+                            var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.SecurityPanel, ID = id, Event = Events.ConnectionChange, Start = true, Timestamp = timestamp };
                             CommsManager.Instance?.StatusChangedEvent(svpItem, args);
                             ReportManager.Instance?.StatusChangedEvent(svpItem, args);
                             NeedUpdate = true;
