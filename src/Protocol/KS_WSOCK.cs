@@ -2500,9 +2500,9 @@ namespace CalroVan.Protocol
                 {
                     if (chg.ContainsKey("ALARM"))
                     {
-                        var priorityAlarmState = centrale.Status.SystemAlarm;
+                        var prevAlarmState = centrale.Status.SystemAlarm;
                         centrale.Status.SystemAlarm = (string)chg["ALARM"];
-                        if (!centrale.Status.SystemAlarm.Equals(priorityAlarmState))
+                        if (!centrale.Status.SystemAlarm.Equals(prevAlarmState))
                         {
                             var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.SecurityPanel, ID = "NA", Event = Events.Alarm, Timestamp = timestamp };
                             // An empty string means the condition has cleared. Any other value
@@ -2536,12 +2536,12 @@ namespace CalroVan.Protocol
                     {
                         centrale.Status.ArmingDescription = (string)((Dictionary<string, object>)chg["ARM"])["D"];
                         // This flag holds whether the panel was armed, that is, not "D".
-                        bool wasDisarmed = !centrale.Status.ArmingState.Equals("D");
+                        bool wasArmed = !centrale.Status.ArmingState.Equals("D");
                         centrale.Status.ArmingState = (string)((Dictionary<string, object>)chg["ARM"])["S"];
                         // An event fires only when the state crosses between "D" and not "D". A
                         // change between two states other than "D" updates the values silently.
                         // Start is true on entering "D".
-                        if (!(!centrale.Status.ArmingState.Equals("D")).Equals(wasDisarmed))
+                        if (!(!centrale.Status.ArmingState.Equals("D")).Equals(wasArmed))
                         {
                             var args = new StatusChangeEvent { System = CurrentSystem.ID, Element = EventsOrigin.SecurityPanel, ID = "NA", Event = Events.Disarming, Timestamp = timestamp };
                             args.Start = centrale.Status.ArmingState.Equals("D");
