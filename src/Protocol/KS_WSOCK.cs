@@ -2209,9 +2209,9 @@ namespace CalroVan.Protocol
             PeriodicTimer.Stop();
 
             // Ricerca s system attivo per il Security Panel
-            var wsock = Background.KSBackgroundPlugin.ManagedSystems.Find(X => X.SystemID.Equals(CurrentSystem.ID));
+            var sysElement = Background.KSBackgroundPlugin.ManagedSystems.Find(X => X.SystemID.Equals(CurrentSystem.ID));
 
-            if (wsock == null)
+            if (sysElement == null)
             {
                 // Interlocutore non trovato, nuovo tentativo al prossimo giro
                 PeriodicTimer.Interval = SCHEDULE_MILLISEC;
@@ -2223,15 +2223,15 @@ namespace CalroVan.Protocol
             IsOnline = Helper.IsOnline(HostIpAddress);
             // Acts only on a change between this ping and the online flag held by the managed
             // system, so a panel that stays up or stays down costs just a ping per tick.
-            if (IsOnline != wsock.IsOnLine)
+            if (IsOnline != sysElement.IsOnLine)
             {
                 // Going offline drops the session state and tears down realtime. The next
                 // reachable ping then starts it again.
-                if (wsock.IsOnLine) // Avviene la transizione
+                if (sysElement.IsOnLine) // Avviene la transizione
                 {
                     ClientStatus = KS_WSOCK.ConnectionStatus.Error;
                     StatusLogin = KS_WSOCK.LoginStatus.NotLogged;
-                    wsock.IsOnLine = false;
+                    sysElement.IsOnLine = false;
                     IsOnline = false;
                     RealtimeReceiver?.realtimeCTS.Cancel();
                     StopRealtime();
@@ -2239,7 +2239,7 @@ namespace CalroVan.Protocol
                 else
                 {
                     ClientStatus = KS_WSOCK.ConnectionStatus.Connected;
-                    wsock.IsOnLine = true;
+                    sysElement.IsOnLine = true;
                     IsOnline = true;
                     // Waits at most 300 ms so the tick is not blocked. The realtime start carries
                     // on in the background after that.
