@@ -1130,10 +1130,10 @@ namespace CalroVan.Protocol
             var Result = new Dictionary<string, object>();
             Dictionary<string, object>[] TempResult;
 
-            foreach (string a in PeripheralCategoryList)
+            foreach (string category in PeripheralCategoryList)
             {
-                TempResult = ReadPeripheralProgram(a);
-                if (TempResult != null) Result.Add(a, TempResult);
+                TempResult = ReadPeripheralProgram(category);
+                if (TempResult != null) Result.Add(category, TempResult);
             }
 
             FillPeripheralList(Result);
@@ -1160,25 +1160,25 @@ namespace CalroVan.Protocol
                     if (kvp.Value == null) continue;
                     foreach (Dictionary<string, object> periph in (Dictionary<string, object>[])kvp.Value)
                     {
-                        Common.Peripheral Temp = new Common.Peripheral();
-                        Temp.Config.Category = kvp.Key;
+                        Common.Peripheral peripheral = new Common.Peripheral();
+                        peripheral.Config.Category = kvp.Key;
                         // SN and MAC both fill SerialNumber. An IP_ADDR key only marks TAG with a
                         // placeholder, which ProcessStatusIpGateways replaces later with the
                         // reported address.
-                        foreach (KeyValuePair<string, object> on in periph)
+                        foreach (KeyValuePair<string, object> field in periph)
                         {
-                            if (on.Key.Equals("ID"))
-                                Temp.Config.KS_ID = (string)on.Value;
-                            else if (on.Key.Equals("TYPE"))
-                                Temp.Config.Type = (string)on.Value;
-                            else if (on.Key.Equals("DES"))
-                                Temp.Description = (string)on.Value;
-                            else if (on.Key.Equals("SN") || on.Key.Equals("MAC"))
-                                Temp.Config.SerialNumber = (string)on.Value;
-                            else if (on.Key.Equals("IP_ADDR"))
-                                Temp.Config.TAG = "?.?.?.?";
+                            if (field.Key.Equals("ID"))
+                                peripheral.Config.KS_ID = (string)field.Value;
+                            else if (field.Key.Equals("TYPE"))
+                                peripheral.Config.Type = (string)field.Value;
+                            else if (field.Key.Equals("DES"))
+                                peripheral.Description = (string)field.Value;
+                            else if (field.Key.Equals("SN") || field.Key.Equals("MAC"))
+                                peripheral.Config.SerialNumber = (string)field.Value;
+                            else if (field.Key.Equals("IP_ADDR"))
+                                peripheral.Config.TAG = "?.?.?.?";
                         }
-                        CurrentSystem.ElencoPeriferiche.Add(Temp);
+                        CurrentSystem.ElencoPeriferiche.Add(peripheral);
                     }
                 }
                 catch (Exception) { } // Periferica non ancora rinominata
@@ -1206,18 +1206,18 @@ namespace CalroVan.Protocol
                 {
                     Result[i] = new Dictionary<string, object>();
 
-                    var T = new Dictionary<string, object>();
+                    var flattened = new Dictionary<string, object>();
                     Dictionary<string, object>.KeyCollection ElencoKeys = periph.Keys;
                     // This takes the keys by position, so it depends on the dictionary enumerating
                     // them in the order the parser inserted them. Any entry that does not fit this
                     // shape makes the whole category return null.
-                    T.Add(ElencoKeys.ElementAt(0), periph[ElencoKeys.ElementAt(0)]);
-                    T.Add("TYPE", ElencoKeys.ElementAt(1));
+                    flattened.Add(ElencoKeys.ElementAt(0), periph[ElencoKeys.ElementAt(0)]);
+                    flattened.Add("TYPE", ElencoKeys.ElementAt(1));
 
                     foreach (KeyValuePair<string, object> kvp in (Dictionary<string, object>)periph[ElencoKeys.ElementAt(1)])
-                        T.Add(kvp.Key, kvp.Value);
+                        flattened.Add(kvp.Key, kvp.Value);
 
-                    Result[i] = T;
+                    Result[i] = flattened;
                     i++;
                 }
             }
@@ -1613,9 +1613,9 @@ namespace CalroVan.Protocol
         {
             bool retCode = true;
 
-            foreach (string p in PeripheralCategoryList)
+            foreach (string category in PeripheralCategoryList)
             {
-                if (!UpdateStatusPeripheral(p)) retCode = false;
+                if (!UpdateStatusPeripheral(category)) retCode = false;
             }
 
             return retCode;
