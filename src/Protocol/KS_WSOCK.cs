@@ -2322,16 +2322,16 @@ namespace CalroVan.Protocol
 
                 string timestamp = args.Timestamp;
 
-                foreach (string s in Payload.Keys)
+                foreach (string key in Payload.Keys)
                 {
                     // RESULT and RESULT_DETAIL describe the reply, not a state, and empty-string
                     // values carry no change, so none of them are queued.
-                    if (!s.Equals(RESULT_NODE) && !s.Equals("RESULT_DETAIL") && !Payload[s].Equals(string.Empty))
+                    if (!key.Equals(RESULT_NODE) && !key.Equals("RESULT_DETAIL") && !Payload[key].Equals(string.Empty))
                     {
                         // Waiting for ProcessChanges to Process...
                         lock (_lockChangesQueue)
                         {
-                            ChangesQueue.Enqueue(new ChangesData { Data = new KeyValuePair<string, object>(s, Payload[s]), Timestamp = timestamp });
+                            ChangesQueue.Enqueue(new ChangesData { Data = new KeyValuePair<string, object>(key, Payload[key]), Timestamp = timestamp });
                         }
                     }
                 }
@@ -2359,9 +2359,9 @@ namespace CalroVan.Protocol
                     string sEpoch;
                     lock (_lockChangesQueue)
                     {
-                        var q = ChangesQueue.Dequeue();
-                        change = q.Data;
-                        sEpoch = q.Timestamp;
+                        var entry = ChangesQueue.Dequeue();
+                        change = entry.Data;
+                        sEpoch = entry.Timestamp;
                     }
 
                     // Events carry the panel's own time when the message had one. A missing or
@@ -2388,9 +2388,9 @@ namespace CalroVan.Protocol
                         // a realtime update.
                         case "STATE":
                             // State Change
-                            var dico = new Dictionary<string, object>();
-                            dico.Add("FREEZE_STATE", change.Value);
-                            ProcessStatusSystem(new Dictionary<string, object>[] { dico }, evtTimestamp);
+                            var freezeChange = new Dictionary<string, object>();
+                            freezeChange.Add("FREEZE_STATE", change.Value);
+                            ProcessStatusSystem(new Dictionary<string, object>[] { freezeChange }, evtTimestamp);
                             break;
                         case "STATUS_SYSTEM":
                             // Security Panel Change
