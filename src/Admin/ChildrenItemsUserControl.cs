@@ -40,9 +40,9 @@ namespace CalroVan.Admin
         public ChildrenItemsUserControl()
         {
             InitializeComponent();
-            foreach (Control o in this.Controls)
+            foreach (Control control in this.Controls)
             {
-                o.Visible = false;
+                control.Visible = false;
             }
 
             this.Dock = DockStyle.Fill;
