@@ -124,12 +124,12 @@ namespace CalroVan.Admin
                         }
 
                         //Logout
-                        var x = Task.Run(async () =>
+                        var logoutTask = Task.Run(async () =>
                         {
                             bool isLogout = await Wsock.Logout();
                         });
 
-                        x.Wait();
+                        logoutTask.Wait();
                    
                     } //END IF Wsock.IsOnline
                     else
