@@ -23,9 +23,9 @@ namespace CalroVan.Admin
             {
                 try
                 {
-                    string[] line = File.ReadAllLines(EventRetentionFile);
-                    if (!String.IsNullOrEmpty(line[0]))
-                        _SelectedTime = line[0];
+                    string[] lines = File.ReadAllLines(EventRetentionFile);
+                    if (!String.IsNullOrEmpty(lines[0]))
+                        _SelectedTime = lines[0];
                 }
                 catch (Exception)
                 {
