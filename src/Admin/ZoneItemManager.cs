@@ -230,11 +230,11 @@ namespace CalroVan.Admin
             {
                 if (i.Properties[IS_IP_ZONE_PROPERTY_KEY].ToUpper().Equals("TRUE"))
                 {
-                    bool pu = true;
+                    bool hasAccess = true;
                     if (!pseudoUser)
-                        pu = Extension.MyExtensions.IsAccessPermitted(i);
+                        hasAccess = Extension.MyExtensions.IsAccessPermitted(i);
 
-                    if (pu)
+                    if (hasAccess)
                     {
                         i.MapIconKey = new Guid(i.Properties[MAP_ICON_ID_KEY]);
                         items.Add(i);
@@ -284,11 +284,11 @@ namespace CalroVan.Admin
             bool pseudoUser = EnvironmentManager.Instance.EnvironmentType.Equals(EnvironmentType.Standalone);
             foreach (Item i in allItems)
             {
-                bool pu = true;
+                bool hasAccess = true;
                 if (!pseudoUser)
-                    pu = Extension.MyExtensions.IsAccessPermitted(i);
+                    hasAccess = Extension.MyExtensions.IsAccessPermitted(i);
 
-                if (pu)
+                if (hasAccess)
                 {
                     i.MapIconKey = new Guid(i.Properties[MAP_ICON_ID_KEY]);
                     items.Add(i);
@@ -314,11 +314,11 @@ namespace CalroVan.Admin
 
             bool pseudoUser = EnvironmentManager.Instance.EnvironmentType.Equals(EnvironmentType.Standalone);
 
-            bool pu = true;
+            bool hasAccess = true;
             if (!pseudoUser)
-                pu = Extension.MyExtensions.IsAccessPermitted(item);
+                hasAccess = Extension.MyExtensions.IsAccessPermitted(item);
 
-            if (pu)
+            if (hasAccess)
             {
                 item.MapIconKey = new Guid(item.Properties[MAP_ICON_ID_KEY]);
                 return item;
@@ -345,12 +345,10 @@ namespace CalroVan.Admin
             // latest call wins for every holder of that object.
             KSDefinition.eventGroup.Name = resMgr.GetString("PluginEventGroup");
 
-            var col = new Collection<EventGroup>
+            return new Collection<EventGroup>
             {
                 KSDefinition.eventGroup
             };
-
-            return col;
         }
 
         /// <summary>
@@ -368,7 +366,7 @@ namespace CalroVan.Admin
             ResourceManager resMgr = new ResourceManager("CalroVan.Languages.Lang_" + cult, Assembly.GetExecutingAssembly());
             // Both event types use zones as their only source kind and share the plugin's event
             // group.
-            var col = new Collection<EventType>
+            return new Collection<EventType>
             {
                 new EventType
                 {
@@ -387,8 +385,6 @@ namespace CalroVan.Admin
                     SourceKinds = new List<Guid> { ZoneKind },
                 }
             };
-
-            return col;
         }
 
         /// <summary>
@@ -422,13 +418,13 @@ namespace CalroVan.Admin
                     return OperationalState.Disabled;
 
                 // oggetto centrale allarme appartenente alla zona
-                SecuritySystem ss =  Extension.MyExtensions.FromXML<SecuritySystem>(parent.Properties["SystemData"]);
+                SecuritySystem securitySystem =  Extension.MyExtensions.FromXML<SecuritySystem>(parent.Properties["SystemData"]);
 
-                if (ss == null)
+                if (securitySystem == null)
                     return OperationalState.Error;
 
                 // The zone is matched by ItemID against this item's ObjectId, not by name.
-                Zone z = ss.ElencoZone.Find(X => X.ItemID.Equals(item.FQID.ObjectId));
+                Zone z = securitySystem.ElencoZone.Find(X => X.ItemID.Equals(item.FQID.ObjectId));
 
                 if (z == null || z.Status.OperativeStatus.Equals("E"))
                 {
@@ -613,37 +609,37 @@ namespace CalroVan.Admin
                                 // the order temperature, humidity, light. Each value is whatever
                                 // follows the first colon.
                                 var sensors = p.Status.OtherInfo.Split(',');
-                                var values = sensors[0].Split(':')[1];
+                                var value = sensors[0].Split(':')[1];
                                 // This drops the first two characters and the last one, e.g. a
                                 // 7-character value keeps 4. Values shorter than 3 characters
                                 // throw. "NA" is kept without a unit.
-                                values = values.Substring(2, values.Length - 3);
-                                if (!values.Equals("NA")) values += " °C";
+                                value = value.Substring(2, value.Length - 3);
+                                if (!value.Equals("NA")) value += " °C";
 
                                 // Temperatura
                                 xmlWriter.WriteStartElement("detail");
                                 xmlWriter.WriteAttributeString("detailname", resMgr.GetString("valTemperature") + " " + p.Description);
-                                xmlWriter.WriteElementString("detail_string", values);
+                                xmlWriter.WriteElementString("detail_string", value);
                                 xmlWriter.WriteEndElement();
 
-                                values = sensors[1].Split(':')[1];
-                                values = values.Substring(2, values.Length - 3);
-                                if (!values.Equals("NA")) values += " RH";
+                                value = sensors[1].Split(':')[1];
+                                value = value.Substring(2, value.Length - 3);
+                                if (!value.Equals("NA")) value += " RH";
 
                                 // Umidità
                                 xmlWriter.WriteStartElement("detail");
                                 xmlWriter.WriteAttributeString("detailname", resMgr.GetString("valHumidity") + " " + p.Description);
-                                xmlWriter.WriteElementString("detail_string", values);
+                                xmlWriter.WriteElementString("detail_string", value);
                                 xmlWriter.WriteEndElement();
 
-                                values = sensors[2].Split(':')[1];
-                                values = values.Substring(2, values.Length - 3);
-                                if (!values.Equals("NA")) values +=  " LX";
+                                value = sensors[2].Split(':')[1];
+                                value = value.Substring(2, value.Length - 3);
+                                if (!value.Equals("NA")) value +=  " LX";
 
                                 // luminosità
                                 xmlWriter.WriteStartElement("detail");
                                 xmlWriter.WriteAttributeString("detailname", resMgr.GetString("valLight") + " " + p.Description);
-                                xmlWriter.WriteElementString("detail_string", values);
+                                xmlWriter.WriteElementString("detail_string", value);
                                 xmlWriter.WriteEndElement();
                             }
 
