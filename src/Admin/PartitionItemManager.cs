@@ -77,9 +77,7 @@ namespace CalroVan.Admin
 
             // GetItems filters by access permission, so partitions the current user may not see
             // are not stamped.
-            List<Item> items = GetItems();
-
-            foreach (var item in items)
+            foreach (var item in GetItems())
             {
                 if (item.Properties.ContainsKey(LAST_REFRESH_KEY))
                 {
@@ -138,14 +136,13 @@ namespace CalroVan.Admin
                 new_item_name = name;
             }
 
-            FQID parentFQID = parent.FQID;
             var fqid = new FQID()
             {
                 ServerId = EnvironmentManager.Instance.MasterSite.ServerId,
                 ObjectId = Guid.NewGuid(),
                 Kind = PartitionKind,
                 FolderType = VideoOS.Platform.FolderType.No,
-                ParentId = parentFQID.ObjectId
+                ParentId = parent.FQID.ObjectId
             };
             fqid.ObjectIdString = fqid.ObjectId.ToString();
 
@@ -283,21 +280,21 @@ namespace CalroVan.Admin
 
             // Only in the ServerSingel environment (the platform's own spelling) is the permission
             // check skipped, so every child is returned.
-            bool isRunning = EnvironmentManager.Instance.EnvironmentType.Equals(VideoOS.Platform.EnvironmentType.ServerSingel);
+            bool isServerSingelEnv = EnvironmentManager.Instance.EnvironmentType.Equals(VideoOS.Platform.EnvironmentType.ServerSingel);
 
-            bool checkPermission;
+            bool hasAccess;
 
             foreach (Item item in configurations)
             {
 
-                checkPermission = true;
+                hasAccess = true;
 
-                if (!isRunning)
+                if (!isServerSingelEnv)
                 {
-                    checkPermission = MyExtensions.IsAccessPermitted(item);
+                    hasAccess = MyExtensions.IsAccessPermitted(item);
                 }
 
-                if (checkPermission)
+                if (hasAccess)
                 {
                     item.MapIconKey = new Guid(item.Properties[MAP_ICON_ID_KEY]);
                     items.Add(item);
@@ -322,14 +319,14 @@ namespace CalroVan.Admin
 
             if (item == null) return null;
 
-            bool checkPermission = true;
+            bool hasAccess = true;
 
             if (!EnvironmentManager.Instance.EnvironmentType.Equals(VideoOS.Platform.EnvironmentType.ServerSingel))
             {
-                checkPermission = MyExtensions.IsAccessPermitted(item);
+                hasAccess = MyExtensions.IsAccessPermitted(item);
             }
 
-            if (checkPermission)
+            if (hasAccess)
             {
                 item.MapIconKey = new Guid(item.Properties[MAP_ICON_ID_KEY]);
                 return item;
@@ -437,8 +434,7 @@ namespace CalroVan.Admin
                 // Partition state is read from the parent panel's SystemData XML, not from the
                 // item. A missing key throws KeyNotFoundException, which the catch below turns
                 // into Error.
-                string xml_response = partitionParent.Properties["SystemData"];
-                SecuritySystem systemPanel = xml_response.FromXML<SecuritySystem>();
+                SecuritySystem systemPanel = partitionParent.Properties["SystemData"].FromXML<SecuritySystem>();
                 if (systemPanel == null)
                 {
                     return OperationalState.Error;
@@ -627,8 +623,7 @@ namespace CalroVan.Admin
             {
                 helpText = string.Format(Helper.resMgr.GetString("ChildrenItemsHelpPageMessage"), Helper.resMgr.GetString("PartitionGroupItemName"))
             };
-            HelpUserControl helpUC = new HelpUserControl(KSDefinition.PluginImage, Helper.resMgr.GetString("PartitionGroupItemName"), helpPage);
-            return helpUC;
+            return new HelpUserControl(KSDefinition.PluginImage, Helper.resMgr.GetString("PartitionGroupItemName"), helpPage);
         }
 
         public override void ReleaseUserControl()
