@@ -193,8 +193,7 @@ namespace CalroVan.Admin
 
             // Frame 1 is the caller of SaveItem, so the log line names the method that asked for
             // the save, such as Init or ValidateAndSaveUserControl.
-            var methodName = new System.Diagnostics.StackFrame(1).GetMethod().Name;
-            Logger.Log(Logger.LogMsgType.Info, $"Saving Output \"{item.Name}\" (called by {methodName})");
+            Logger.Log(Logger.LogMsgType.Info, $"Saving Output \"{item.Name}\" (called by {new System.Diagnostics.StackFrame(1).GetMethod().Name})");
 
             bool bSave = true;
             // The first save failure is treated as stale configuration: the item's kind is
@@ -405,15 +404,15 @@ namespace CalroVan.Admin
                 //Controlli preliminari
                 if (item == null) return OperationalState.Unknown;
                 if (!item.Enabled) return OperationalState.Disabled;
-                Item SecurityPanel = item.GetParent();
+                Item securityPanel = item.GetParent();
                 //Controlli preliminari
-                if (SecurityPanel == null) return OperationalState.Unknown; //Parent non trovato
-                if (!SecurityPanel.Enabled) return OperationalState.Disabled;//Parent in stato di disable
+                if (securityPanel == null) return OperationalState.Unknown; //Parent non trovato
+                if (!securityPanel.Enabled) return OperationalState.Disabled;//Parent in stato di disable
 
                 // Output state lives in the parent panel's serialized "SystemData". An output
                 // counts as Running only when the parent is enabled, the data deserializes, and
                 // its list holds an entry whose ItemID equals this item's ObjectId.
-                SecuritySystem mySystemData = SecurityPanel.Properties["SystemData"].FromXML<SecuritySystem>();
+                SecuritySystem mySystemData = securityPanel.Properties["SystemData"].FromXML<SecuritySystem>();
                 if (mySystemData == null) return OperationalState.Unknown; //Dati Sistema non disponibili
                 Output myOutObject = mySystemData.ElencoUscite.Find(X => X.ItemID.Equals(item.FQID.ObjectId));
                 if (myOutObject == null) return OperationalState.Unknown;
@@ -451,9 +450,9 @@ namespace CalroVan.Admin
 
             ResourceManager resourceManager = new ResourceManager("CalroVan.Languages.Lang_" + lang, Assembly.GetExecutingAssembly());
 
-            bool myItemStatus = item.Enabled;
+            bool itemEnabled = item.Enabled;
             Item parent = item.GetParent();
-            bool myParentStatus = (parent != null) ? parent.Enabled : false;
+            bool parentEnabled = (parent != null) ? parent.Enabled : false;
 
             output.WriteStartElement("detail");
             output.WriteAttributeString("detailname", resourceManager.GetString("txtOutName"));
@@ -463,24 +462,24 @@ namespace CalroVan.Admin
             // A status row is written only when something is disabled. A disabled parent takes
             // precedence over the output's own state, and in the else branch the output itself is
             // the disabled one.
-            if (!myParentStatus || !myItemStatus)
+            if (!parentEnabled || !itemEnabled)
             {
                 output.WriteStartElement("detail");
                 output.WriteAttributeString("detailname", resourceManager.GetString("lblComponentStatus"));
-                if (!myParentStatus)
+                if (!parentEnabled)
                 {
                     output.WriteElementString("detail_string", resourceManager.GetString("txtParentComponentDisabled"));
                 }
                 else
                 {
-                    output.WriteElementString("detail_string", (myItemStatus ? resourceManager.GetString("txtComponentStatusEnabled") : resourceManager.GetString("txtComponentStatusDisabled")));
+                    output.WriteElementString("detail_string", (itemEnabled ? resourceManager.GetString("txtComponentStatusEnabled") : resourceManager.GetString("txtComponentStatusDisabled")));
                 }
                 output.WriteEndElement();
             }
 
             // Both flags being true implies the parent was found, so the second GetParent call
             // below relies on that.
-            if (myParentStatus && myItemStatus)
+            if (parentEnabled && itemEnabled)
             {
                 if (parent != null)
                 {
