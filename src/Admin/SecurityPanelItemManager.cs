@@ -494,11 +494,11 @@ namespace CalroVan.Admin
             var sortedItemList = new List<Item>();
             // In the Smart Client every item is returned without a per-item access check.
             // Elsewhere IsAccessPermitted filters the list.
-            bool bCurrentUserAdmin = EnvironmentManager.Instance.EnvironmentType.Equals(EnvironmentType.SmartClient);
+            bool bIsSmartClient = EnvironmentManager.Instance.EnvironmentType.Equals(EnvironmentType.SmartClient);
             foreach (var item in itemList)
             {
                 bool bAccessPermitted = true;
-                if (!bCurrentUserAdmin)
+                if (!bIsSmartClient)
                     bAccessPermitted = item.IsAccessPermitted();
                 if (bAccessPermitted)
                 {
@@ -527,11 +527,11 @@ namespace CalroVan.Admin
         {
             var itemList = Configuration.Instance.GetItemConfigurations(KSDefinition.KSPluginId, parentItem, SecurityPanelKind);
             var sortedItemList = new List<Item>();
-            bool bCurrentUserAdmin = EnvironmentManager.Instance.EnvironmentType.Equals(EnvironmentType.SmartClient);
+            bool bIsSmartClient = EnvironmentManager.Instance.EnvironmentType.Equals(EnvironmentType.SmartClient);
             foreach (var item in itemList)
             {
                 bool bAccessPermitted = true;
-                if (!bCurrentUserAdmin)
+                if (!bIsSmartClient)
                     bAccessPermitted = item.IsAccessPermitted();
                 if (bAccessPermitted)
                 {
@@ -556,8 +556,8 @@ namespace CalroVan.Admin
             {
                 return null;
             }
-            var bMilestoneModel = EnvironmentManager.Instance.EnvironmentType.Equals(EnvironmentType.SmartClient);
-            if (bMilestoneModel || (item.IsAccessPermitted()))
+            var bIsSmartClient = EnvironmentManager.Instance.EnvironmentType.Equals(EnvironmentType.SmartClient);
+            if (bIsSmartClient || (item.IsAccessPermitted()))
             {
                 item.MapIconKey = new Guid(item.Properties[MAP_ICON_ID_KEY]);
                 return item;
@@ -584,7 +584,7 @@ namespace CalroVan.Admin
             if (!sCulture.Equals("IT")) sCulture = "EN";
             ResourceManager resMgr = new ResourceManager("CalroVan.Languages.Lang_" + sCulture, Assembly.GetExecutingAssembly());
 
-            var eventAlarms = new EventType()
+            var eventAnomalies = new EventType()
             {
                 GroupID = KSDefinition.EventGroupId,
                 ID = SecurityPanelItemManager.IdAnomalyEvents,
@@ -600,7 +600,7 @@ namespace CalroVan.Admin
                 Message = resMgr.GetString("SecurityPanelCommsEvents"),
                 SourceKinds = new List<Guid> { SecurityPanelKind }
             };
-            var eventAnomalies = new EventType()
+            var eventAlarms = new EventType()
             {
                 GroupID = KSDefinition.EventGroupId,
                 ID = SecurityPanelItemManager.IdAlarmEvents,
@@ -611,9 +611,9 @@ namespace CalroVan.Admin
 
             var eventTypes = new System.Collections.ObjectModel.Collection<EventType>();
             // The three event types share one group, and the panel kind is their only source kind.
-            eventTypes.Add(eventAlarms);
-            eventTypes.Add(eventCommunication);
             eventTypes.Add(eventAnomalies);
+            eventTypes.Add(eventCommunication);
+            eventTypes.Add(eventAlarms);
             return eventTypes;
         }
 
