@@ -88,16 +88,16 @@ namespace CalroVan.Admin
         public List<Item> GetItems(Item parent)
         {
             List<Item> items = new List<Item>();
-            SecuritySystem ss = Extension.MyExtensions.FromXML<SecuritySystem>(parent.Properties["SystemData"]);
-            List<Peripheral> elencoPeriferiche = ss.ElencoPeriferiche;
+            SecuritySystem securitySystem = Extension.MyExtensions.FromXML<SecuritySystem>(parent.Properties["SystemData"]);
+            List<Peripheral> elencoPeriferiche = securitySystem.ElencoPeriferiche;
 
             if(elencoPeriferiche == null) 
                 return items;
 
-            foreach (Peripheral olddev in elencoPeriferiche)
+            foreach (Peripheral peripheral in elencoPeriferiche)
             {
                 // A peripheral without a description gets the localized default name.
-                items.Add(CreateItem(parent, olddev.Description));
+                items.Add(CreateItem(parent, peripheral.Description));
             }
 
             return items;
