@@ -94,8 +94,8 @@ namespace CalroVan.Common
                 return false;
             }
 
-            var CC = Sistema.Centrale;
-            if (CC == null)
+            var Centrale = Sistema.Centrale;
+            if (Centrale == null)
             {
                 IsSecurityPanelBusy = false;
                 return false;
@@ -103,11 +103,11 @@ namespace CalroVan.Common
 
             // A status field counts as set when it holds any non-empty string. Only an ArmingState
             // of exactly "D" counts as disarmed.
-            bool IsAlarming = !CC.Status.SystemAlarm.Equals(string.Empty);
-            bool IsBlocked = !CC.Status.SystemFreeze.Equals(string.Empty);
-            bool IsFailure = !CC.Status.SystemFault.Equals(string.Empty);
-            bool IsTampering = !CC.Status.SystemTamper.Equals(string.Empty);
-            bool IsDisarmed = CC.Status.ArmingState.Equals("D");
+            bool IsAlarming = !Centrale.Status.SystemAlarm.Equals(string.Empty);
+            bool IsBlocked = !Centrale.Status.SystemFreeze.Equals(string.Empty);
+            bool IsFailure = !Centrale.Status.SystemFault.Equals(string.Empty);
+            bool IsTampering = !Centrale.Status.SystemTamper.Equals(string.Empty);
+            bool IsDisarmed = Centrale.Status.ArmingState.Equals("D");
 
             string eventType = string.Empty;
             try
@@ -128,7 +128,7 @@ namespace CalroVan.Common
                     securityPanel.Properties["MapIconID"] = KSDefinition.SecurityPanelIconDisabledID.ToString();
                     securityPanel.MapIconKey = KSDefinition.SecurityPanelIconDisabledID;
                 }
-                else if (!CC.IsOnline)
+                else if (!Centrale.IsOnline)
                 {
                     if (securityPanel.MapIconKey == KSDefinition.SecurityPanelIconOfflineID)
                     {
