@@ -175,23 +175,23 @@ namespace CalroVan.Client
 
             //della cosa generale si occupa quella in basso
             Collection<MapAlarmContextMenu> MenuElements = KSDefinition.ItemContextualMenu[CurrentItem.FQID.Kind];
-            string strMsg = string.Empty;
+            string command = string.Empty;
             foreach (MapAlarmContextMenu el in MenuElements)
             {
                 if (el.DisplayName.Equals(clickName))
                 {
-                    strMsg = el.Command;
+                    command = el.Command;
                     break;
                 }
             }
-            if (string.IsNullOrEmpty(strMsg))
+            if (string.IsNullOrEmpty(command))
                 return;
 
             EventHeader eventHeader = new EventHeader()
             {
                 ID = Guid.NewGuid(),
                 Class = "Operational",
-                Type = strMsg,
+                Type = command,
                 Timestamp = DateTime.Now,
                 Message = "VALSANO.Command",
                 Name = CurrentItem.Name,
