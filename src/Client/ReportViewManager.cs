@@ -81,7 +81,7 @@ namespace CalroVan.Client
             var strFileOutPath = Path.GetDirectoryName(saveDialog.FileName) + @"\" + Path.GetFileNameWithoutExtension(saveDialog.FileName) + ".csv";
             saveDialog.Dispose();
 
-            var strTest = $"{Helper.resMgr.GetString("eventHeaderDateTime")};{Helper.resMgr.GetString("eventHeaderSystemName")};{Helper.resMgr.GetString("eventHeaderElementType")};{Helper.resMgr.GetString("eventHeaderElementName")};{Helper.resMgr.GetString("eventHeaderEventType")};{Helper.resMgr.GetString("eventHeaderEventStatus")}" + Environment.NewLine;
+            var line = $"{Helper.resMgr.GetString("eventHeaderDateTime")};{Helper.resMgr.GetString("eventHeaderSystemName")};{Helper.resMgr.GetString("eventHeaderElementType")};{Helper.resMgr.GetString("eventHeaderElementName")};{Helper.resMgr.GetString("eventHeaderEventType")};{Helper.resMgr.GetString("eventHeaderEventStatus")}" + Environment.NewLine;
 
             try 
             { 
@@ -89,7 +89,7 @@ namespace CalroVan.Client
                 using (File.CreateText(strFileOutPath)) 
                 { } 
 
-                File.AppendAllText(strFileOutPath, strTest); 
+                File.AppendAllText(strFileOutPath, line); 
             }
             catch(Exception ex) 
             {
@@ -100,9 +100,9 @@ namespace CalroVan.Client
 
             foreach (EventRecord ev in KSTabUserControl.Instance.RigheEvento.Items)
             {
-                strTest = $"{ev.Timestamp};{ev.SystemName};{ev.ElementType};{ev.ElementName};{ev.EventType};{ev.EventStatus}" + Environment.NewLine;
+                line = $"{ev.Timestamp};{ev.SystemName};{ev.ElementType};{ev.ElementName};{ev.EventType};{ev.EventStatus}" + Environment.NewLine;
 
-                try { File.AppendAllText(strFileOutPath, strTest); }
+                try { File.AppendAllText(strFileOutPath, line); }
                 catch (Exception ex) 
                 { 
                     EnvironmentManager.Instance.Log(true, "ExportMenu", "Error Writing File Report.csv: " + ex.Message);
