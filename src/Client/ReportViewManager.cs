@@ -131,8 +131,7 @@ namespace CalroVan.Client
 
             if (CurrentTimeInterval == TimeInterval.StartDate)
             {
-                var sd = ReportExtractor.Instance.FirstRecordDate;
-                CurrentStartDate = sd;
+                CurrentStartDate = ReportExtractor.Instance.FirstRecordDate;
             }
 
             Mouse.OverrideCursor = Cursors.Wait;
