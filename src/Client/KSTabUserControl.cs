@@ -216,7 +216,7 @@ namespace CalroVan.Client
         }
 
         //######################## SERIALIZZAZIONE ########################
-        public static bool SerializeTypeToXmlFile<T>(string fileName, T type)
+        public static bool SerializeTypeToXmlFile<T>(string fileName, T value)
         {
             var serializer = new XmlSerializer(typeof(T));
             try
@@ -226,7 +226,7 @@ namespace CalroVan.Client
                 // the try and propagates.
                 using (FileStream fileStream = File.Open(fileName, FileMode.Create))
                 {
-                    serializer.Serialize(fileStream, type);
+                    serializer.Serialize(fileStream, value);
                 }
                 return true;
             }
