@@ -102,7 +102,7 @@ namespace CalroVan.Protocol
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
             msg.Add("TYPES", RealtimeEventCategoryList.ToArray());
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "REALTIME",
                 PAYLOAD_TYPE = "REGISTER",
@@ -112,10 +112,9 @@ namespace CalroVan.Protocol
             // The checksum is computed while CRC_16 is still empty. Filling it in afterwards
             // leaves the text before the last colon unchanged, so the sent message still verifies.
             // For example, a CRC of 31 is written as "0X001F".
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string RealtimeEventsStopMessage(string LoginID)
@@ -126,17 +125,16 @@ namespace CalroVan.Protocol
             // Stopping reuses the REGISTER request, with STATUS_NOTHING replacing the whole
             // category list.
             msg.Add("TYPES", new string[] { "STATUS_NOTHING" });
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "REALTIME",
                 PAYLOAD_TYPE = "REGISTER",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         #endregion
@@ -147,68 +145,64 @@ namespace CalroVan.Protocol
         {
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "READ",
                 PAYLOAD_TYPE = "PRG_SCENARIOS",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string ReadPrgPartitionsMessage(string LoginID)
         {
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "READ",
                 PAYLOAD_TYPE = "PRG_PARTITIONS",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string ReadPrgOutputsMessage(string LoginID)
         {
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "READ",
                 PAYLOAD_TYPE = "PRG_OUTPUTS",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string ReadPrgZonesMessage(string LoginID)
         {
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "READ",
                 PAYLOAD_TYPE = "PRG_ZONES",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string ReadProgramPeripheralMessage(string LoginID, string Category)
@@ -217,17 +211,16 @@ namespace CalroVan.Protocol
             msg.Add("ID_LOGIN", LoginID);
             // PAYLOAD_TYPE is "PRG_" plus Category with no check. For example, Category "ZONES"
             // gives the same request as ReadPrgZonesMessage.
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "READ",
                 PAYLOAD_TYPE = "PRG_" + Category,
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         #endregion
@@ -240,68 +233,64 @@ namespace CalroVan.Protocol
             msg.Add("ID_LOGIN", LoginID);
             // PAYLOAD_TYPE is "STATUS_" plus Category with no check. For example, "OUTPUTS"
             // matches ReadStatusOutputsMessage.
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "READ",
                 PAYLOAD_TYPE = "STATUS_" + Category,
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string ReadStatusPartitionsMessage(string LoginID)
         {
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "READ",
                 PAYLOAD_TYPE = "STATUS_PARTITIONS",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string ReadStatusOutputsMessage(string LoginID)
         {
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "READ",
                 PAYLOAD_TYPE = "STATUS_OUTPUTS",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string ReadStatusZonesMessage(string LoginID)
         {
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "READ",
                 PAYLOAD_TYPE = "STATUS_ZONES",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string ReadAllStatusMessage(string LoginID)
@@ -310,17 +299,16 @@ namespace CalroVan.Protocol
             msg.Add("ID_LOGIN", LoginID);
             // "ALL" at both ends of the range asks for every item.
             msg.Add("ID_ITEMS_RANGE", new string[] { "ALL", "ALL" });
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "READ",
                 PAYLOAD_TYPE = "STATUS_ALL",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         #endregion
@@ -329,17 +317,16 @@ namespace CalroVan.Protocol
 
         public string SystemVersionMessage()
         {
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "SYSTEM_VERSION",
                 PAYLOAD_TYPE = "REQUEST",
                 PAYLOAD = "NOTHING",
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         #endregion
@@ -357,23 +344,21 @@ namespace CalroVan.Protocol
             };
             loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
         }
 
         public string LogoutMessage(string type, string IdLogin)
         {
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "LOGOUT",
                 PAYLOAD_TYPE = type,
                 PAYLOAD = new Dictionary<string, object>() { { "ID_LOGIN", IdLogin } },
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         #endregion
@@ -385,17 +370,16 @@ namespace CalroVan.Protocol
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
             msg.Add("PIN", PIN);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "CLEAR",
                 PAYLOAD_TYPE = "CYCLES_OR_MEMORIES",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string ClearFaultsMessage(string LoginID, string PIN)
@@ -403,17 +387,16 @@ namespace CalroVan.Protocol
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
             msg.Add("PIN", PIN);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "CLEAR",
                 PAYLOAD_TYPE = "FAULTS_MEMORY",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string ClearCommunicationsMessage(string LoginID, string PIN)
@@ -421,17 +404,16 @@ namespace CalroVan.Protocol
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
             msg.Add("PIN", PIN);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "CLEAR",
                 PAYLOAD_TYPE = "COMMUNICATIONS",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         #endregion
@@ -443,17 +425,16 @@ namespace CalroVan.Protocol
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
             msg.Add("PIN", PIN);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "FREEZE",
                 PAYLOAD_TYPE = "FREEZE_STATE",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string CommandFreezeMessage(string Command, string LoginID, string PIN)
@@ -461,17 +442,16 @@ namespace CalroVan.Protocol
             Dictionary<string, object> msg = new Dictionary<string, object>();
             msg.Add("ID_LOGIN", LoginID);
             msg.Add("PIN", PIN);
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "FREEZE",
                 PAYLOAD_TYPE = Command,
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
 
@@ -485,17 +465,16 @@ namespace CalroVan.Protocol
                 { "ID", ZoneID },
                 { "BYP", ZoneCommand }
             });
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "CMD_USR",
                 PAYLOAD_TYPE = "CMD_BYP_ZONE",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string CommandOutputMessage(string OutputID, string OutputCommand, string LoginID, string PIN)
@@ -508,17 +487,16 @@ namespace CalroVan.Protocol
                 { "ID", OutputID },
                 { "STA", OutputCommand }
             });
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "CMD_USR",
                 PAYLOAD_TYPE = "CMD_SET_OUTPUT",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string CommandPartitionMessage(string PartitionID, string PartitionCommand, string LoginID, string PIN)
@@ -531,17 +509,16 @@ namespace CalroVan.Protocol
                 { "ID", PartitionID },
                 { "MOD", PartitionCommand }
             });
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "CMD_USR",
                 PAYLOAD_TYPE = "CMD_ARM_PARTITION",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         public string CommandScenarioMessage(string ScenarioID, string LoginID, string PIN)
@@ -553,17 +530,16 @@ namespace CalroVan.Protocol
             {
                 { "ID", ScenarioID }
             });
-            KsMessage loginMessage = new KsMessage
+            KsMessage request = new KsMessage
             {
                 CMD = "CMD_USR",
                 PAYLOAD_TYPE = "CMD_EXE_SCENARIO",
                 PAYLOAD = msg,
                 ID = "65535"
             };
-            loginMessage.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(loginMessage));
+            request.CRC_16 = string.Format("0X{0:X4}", ComputeCRC(request));
 
-            string realTimeStart = JsonConvert.SerializeObject(loginMessage, this.JsonFormat);
-            return realTimeStart;
+            return JsonConvert.SerializeObject(request, this.JsonFormat);
         }
 
         #endregion
