@@ -593,7 +593,7 @@ namespace CalroVan.Protocol
                     {
                         // The array is sized to the full element count, so when scalars and
                         // objects are mixed, the unused trailing slots stay null.
-                        Dictionary<string, object>[] ss = new Dictionary<string, object>[((JArray)item.Value).Count];
+                        Dictionary<string, object>[] dictionaries = new Dictionary<string, object>[((JArray)item.Value).Count];
                         string arrayValues = "[";
                         int i = 0;
                         foreach (JToken token in (JArray)item.Value)
@@ -608,7 +608,7 @@ namespace CalroVan.Protocol
                                 }
                                 else
                                 {
-                                    ss[i] = GetMessagePayload(token.ToObject<Dictionary<string, object>>());
+                                    dictionaries[i] = GetMessagePayload(token.ToObject<Dictionary<string, object>>());
                                     i++;
                                 }
                             }
@@ -622,7 +622,7 @@ namespace CalroVan.Protocol
                         // elements are dropped. An empty array becomes the empty string, because
                         // "[]" is removed.
                         if (i > 0)
-                            ret.Add(item.Key, ss);
+                            ret.Add(item.Key, dictionaries);
                         else
                             ret.Add(item.Key, arrayValues.Replace("[]", ""));
                     }
