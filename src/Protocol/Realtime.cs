@@ -364,11 +364,11 @@ namespace CalroVan.Protocol
             bool EventConfigChanged = false;
 
             string message = "*";
-            long l = inputStream.Length;
+            long length = inputStream.Length;
 
             try
             {
-                if (l < 1)
+                if (length < 1)
                 {
                     Logger.Log(Logger.LogMsgType.Error,"Input Stream Lenght = 0");
                     return;
@@ -384,10 +384,10 @@ namespace CalroVan.Protocol
             }
             catch (Exception ex)
             {
-                Logger.Log(Logger.LogMsgType.Error, "Input Stream Error (" + l + "): " + ex.Message);
+                Logger.Log(Logger.LogMsgType.Error, "Input Stream Error (" + length + "): " + ex.Message);
                 return;
             }
-            Logger.Log(Logger.LogMsgType.Info, "Packet Received (" + l + "): " + message);
+            Logger.Log(Logger.LogMsgType.Info, "Packet Received (" + length + "): " + message);
 
             try
             {
