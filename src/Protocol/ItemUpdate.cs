@@ -108,8 +108,8 @@ namespace CalroVan.Protocol
 
             // Items are read again here so that items created above are included and checked
             // against the ItemIDs just written back.
-            var ItemZone2 = ZoneItemManager.Instance.GetItems(CurrentSecurityPanel);
-            foreach (var itemZona in ItemZone2)
+            var ZoneItems = ZoneItemManager.Instance.GetItems(CurrentSecurityPanel);
+            foreach (var itemZona in ZoneItems)
             {
                 var foundItem = CurrentSystem.ElencoZone.Find(X => X.ItemID.Equals(itemZona.FQID.ObjectId));
                 if (foundItem == null)
@@ -201,8 +201,8 @@ namespace CalroVan.Protocol
             ToBeDeleted.Clear();
 
             // Re-read so that output items created above are compared too.
-            var ItemOut2 = OutItemManager.Instance.GetItems(CurrentSecurityPanel);
-            foreach (var itemOut in ItemOut2)
+            var OutputItems = OutItemManager.Instance.GetItems(CurrentSecurityPanel);
+            foreach (var itemOut in OutputItems)
             {
                 var foundItem = CurrentSystem.ElencoUscite.Find(X => X.ItemID.Equals(itemOut.FQID.ObjectId));
                 if (foundItem == null)
@@ -293,8 +293,8 @@ namespace CalroVan.Protocol
             ToBeDeleted.Clear();
 
             // Re-read so that partition items created above are compared too.
-            var ItemPartition2 = PartitionItemManager.Instance.GetItems(CurrentSecurityPanel);
-            foreach (var itemPartition in ItemPartition2)
+            var PartitionItems = PartitionItemManager.Instance.GetItems(CurrentSecurityPanel);
+            foreach (var itemPartition in PartitionItems)
             {
                 var foundItem = CurrentSystem.ElencoPartizioni.Find(X => X.ItemID.Equals(itemPartition.FQID.ObjectId));
                 if (foundItem == null)
@@ -384,8 +384,8 @@ namespace CalroVan.Protocol
             ToBeDeleted.Clear();
 
             // Re-read so that scenario items created above are compared too.
-            var ItemScenario2 = ScenarioItemManager.Instance.GetItems(CurrentSecurityPanel);
-            foreach (var itemScenario in ItemScenario2)
+            var ScenarioItems = ScenarioItemManager.Instance.GetItems(CurrentSecurityPanel);
+            foreach (var itemScenario in ScenarioItems)
             {
                 var foundItem = CurrentSystem.ElencoScenari.Find(X => X.ItemID.Equals(itemScenario.FQID.ObjectId));
                 if (foundItem == null)
