@@ -101,7 +101,7 @@ namespace CalroVan.Tests
     public class AdminJobTests : AdminTest
     {
         [Fact]
-        public void M1_StartBuildsTreeWritesIsLicensedAndGreetsWithTrial()
+        public void StartBuildsTreeWritesIsLicensedAndGreetsWithTrial()
         {
             var (panel, _) = PanelWithChildren("Panel A");
             SavePanel(panel, Model("lares 4.0 40IP"));
@@ -135,7 +135,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void M2_AddPanel()
+        public void AddPanelStoresTheItemAndAudits()
         {
             var panel = AddPanel("Panel A");
 
@@ -159,7 +159,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void M3_SavePanelSettingsAndCountLicenceUnits()
+        public void SavePanelSettingsAndCountLicenceUnits()
         {
             var panel = AddPanel("Panel A");
             int units = KSDefinition._myLicense.ItemIdentifications.Count;
@@ -206,7 +206,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void M6_UserDefinedEventBecomesIpZoneTrigger()
+        public void UserDefinedEventBecomesIpZoneTrigger()
         {
             var (panel, children) = PanelWithChildren("Panel A");
             var trigger = Configuration.Instance.AddUserDefinedEvent("Door opened");
@@ -228,7 +228,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void M7_ChildItemShownAndDisabled()
+        public void ChildItemShownAndDisabled()
         {
             var (panel, children) = PanelWithChildren("Panel A");
 
@@ -248,7 +248,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void M8_DeletePanelWithChildren()
+        public void DeletePanelWithChildren()
         {
             var (panel, children) = PanelWithChildren("Panel A");
             SavePanel(panel, Model("lares 4.0 644IP wls"));
@@ -265,7 +265,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void M9_StateTooltipsAndEventsForRules()
+        public void StateTooltipsAndEventsForRules()
         {
             var (panel, children) = PanelWithChildren("Panel A");
             var en = CultureInfo.GetCultureInfo("en-US");
@@ -296,7 +296,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void M10_ToolsOptionsSavesEventRetention()
+        public void ToolsOptionsSavesEventRetention()
         {
             var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "KS_Data", "KS_Retention.dat");
             var before = File.Exists(file) ? File.ReadAllBytes(file) : null;
@@ -325,7 +325,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void M11_HelpPageAndOverviewPages()
+        public void HelpPageAndOverviewPages()
         {
             var page = (ItemNodeUserControl)Definition.GenerateUserControl();
             page.Init(null);                                     // as the host does with an ItemNodeUserControl
@@ -342,7 +342,7 @@ namespace CalroVan.Tests
         static string Texts(Control control) => control.Text + "|" + string.Concat(control.Controls.Cast<Control>().Select(Texts));
 
         [Fact]
-        public void C1_AuditOfLoginAndLogoutInTheUsersLanguage()
+        public void AuditOfLoginAndLogoutInTheUsersLanguage()
         {
             var ui = Thread.CurrentThread.CurrentUICulture;
             try
@@ -361,7 +361,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void C3_LogFileBesideDllAndDebugSwitchFromItsConfig()
+        public void LogFileBesideDllAndDebugSwitchFromItsConfig()
         {
             var dll = typeof(KSDefinition).Assembly.Location;
             var log = Path.ChangeExtension(dll, ".log");

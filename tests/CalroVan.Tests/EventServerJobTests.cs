@@ -66,7 +66,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void E1_StartReadsStatusOfEachPanel()
+        public void StartReadsStatusOfEachPanel()
         {
             using (var server = new EventServer())
             {
@@ -78,7 +78,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void E2_ZoneAlarmFromThePanelIsRecordedPostedAndShown()
+        public void ZoneAlarmFromThePanelIsRecordedPostedAndShown()
         {
             string data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "KS_Data");
             using (var server = new EventServer(setup: _ => Directory.Delete(data, true)))   // an event server on a machine with no data folder yet
@@ -91,7 +91,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void E3_OperatorCommandChangesThePanel()
+        public void OperatorCommandChangesThePanel()
         {
             using (var server = new EventServer())
             {
@@ -107,7 +107,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void E3_CommandOnDisabledItemOrWithoutPermissionIsRefused()
+        public void CommandOnDisabledItemOrWithoutPermissionIsRefused()
         {
             using (var server = new EventServer())
             {
@@ -126,7 +126,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void E4_NewProgrammingRenamesChildItems()
+        public void NewProgrammingRenamesChildItems()
         {
             using (var server = new EventServer())
             {
@@ -138,7 +138,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void E5_PeriodicCheckSeesPanelDisabledInManagementClient()
+        public void PeriodicCheckSeesPanelDisabledInManagementClient()
         {
             using (var server = new EventServer())
             {
@@ -150,7 +150,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void E6_WatchDogRestartsASilentConnection()
+        public void WatchDogRestartsASilentConnection()
         {
             using (var server = new EventServer())
             {
@@ -163,7 +163,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void E7_RefreshRequestFromAClientIsAnswered()
+        public void RefreshRequestFromAClientIsAnswered()
         {
             using (var server = new EventServer())
             {
@@ -187,7 +187,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void E8_UserDefinedEventTripsTheIpZoneAndAResetRestoresIt()
+        public void UserDefinedEventTripsTheIpZoneAndAResetRestoresIt()
         {
             Item trigger = null;
             using (var server = new EventServer(httpPort: 69, setup: panel =>

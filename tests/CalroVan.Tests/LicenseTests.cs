@@ -11,7 +11,7 @@ namespace CalroVan.Tests
     public class LicenseTests : AdminTest
     {
         [Fact]
-        public void C2_TrialWhenHostGrantsNoneCountsUnitsOfEnabledPanels()
+        public void TrialWhenHostGrantsNoneCountsUnitsOfEnabledPanels()
         {
             var license = LicenseHandler.GetLicenseInformations().Single();
             Assert.Same(KSDefinition._myLicense, license);

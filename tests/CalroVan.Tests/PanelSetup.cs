@@ -48,7 +48,7 @@ namespace CalroVan.Tests
             return SecurityPanelItemManager.Instance.GetItems().Single(i => i.FQID.ObjectId == panel.FQID.ObjectId);
         }
 
-        /// <summary>M2, M3 and M5 in a row: a panel ready for the event server.</summary>
+        /// <summary>AddPanel, SaveSettings and Download in a row: a panel ready for the event server.</summary>
         public static Item ConfiguredPanel(PanelFixture panel, string name = "Panel 1")
         {
             HostFixture.Start(EnvironmentType.Administration);

@@ -84,7 +84,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void M4_CheckConnectionReadsModelFirmwareAndMac()
+        public void CheckConnectionReadsModelFirmwareAndMac()
         {
             using (var panel = new PanelFixture())
             {
@@ -129,7 +129,7 @@ namespace CalroVan.Tests
         }
 
         [Fact]
-        public void M5_DownloadCreatesTheChildItemsAndPeripherals()
+        public void DownloadCreatesTheChildItemsAndPeripherals()
         {
             using (var panel = new PanelFixture())
             {

@@ -44,7 +44,7 @@ namespace CalroVan.Tests
             $"{Guid.NewGuid().ToString().ToUpper()}|{at:dd/MM/yyyy HH:mm:ss.fff}|Panel A|{element}|{name}|{type}|{status}{(char)recordType}";
 
         [Fact]
-        public void S4_ReadEventRecordsDecodedNewestFirstAndOldFilesPurged()
+        public void ReadEventRecordsDecodedNewestFirstAndOldFilesPurged()
         {
             var now = DateTime.Now;
             Write(now, Line(now.AddSeconds(-2), "DefaultZoneName", "Zone 1", "eventTypeAlarm", "eventStatusActive", 1),
