@@ -98,7 +98,7 @@ namespace CalroVan.Tests
         }
     }
 
-    public class AdminJobTests : AdminTest
+    public class AdminTests : AdminTest
     {
         [Fact]
         public void StartBuildsTreeWritesIsLicensedAndGreetsWithTrial()

@@ -12,7 +12,7 @@ using static CalroVan.Tests.HostFixture;
 
 namespace CalroVan.Tests
 {
-    public class EventServerJobTests
+    public class EventServerTests
     {
         /// <summary>The event server started on a panel set up in the management client.</summary>
         sealed class EventServer : IDisposable
