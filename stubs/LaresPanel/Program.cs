@@ -1,7 +1,7 @@
 // Stand-in for the lares 4.0 intrusion-alarm panel (a device that can't be had here); it is NOT
-// the real panel firmware. It speaks the protocol as the plug-in's own code uses it
-// (shared/PROTOCOL.md): a WebSocket server on 127.0.0.1 at /SoldabexWsock/ with subprotocol
-// KS_WSOCK, plus a plain HTTP port that prints the IP-zone requests it gets and applies them.
+// the real panel firmware. It speaks the protocol as the plug-in's own code uses it: a WebSocket
+// server on 127.0.0.1 at /SoldabexWsock/ with subprotocol KS_WSOCK, plus a plain HTTP port that
+// prints the IP-zone requests it gets and applies them.
 //
 //   LaresPanel <port> <programming.json> [--http-port N]      (N defaults to 69)
 //
