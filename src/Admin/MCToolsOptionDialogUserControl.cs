@@ -18,7 +18,7 @@ namespace CalroVan.Admin
         public string SelectedOption { get; set; }
 
         /// <summary>
-        /// Create a new instance of the OptionTabUserControl class.
+        /// Create a new instance of the MCToolsOptionDialogUserControl class.
         /// </summary>
         public MCToolsOptionDialogUserControl()
         {
